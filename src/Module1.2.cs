@@ -21,10 +21,10 @@ partial class Module1 {
     internal static g.Progress.State perProcessState;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+    internal static unsafe void* __onexitbegin_app_domain;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitend_app_domain;
+    internal static unsafe void* __onexitend_app_domain;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
@@ -316,7 +316,7 @@ partial class Module1 {
         // The token is resolved against this module only, so it has to be a method token from this
         // assembly.
         System.RuntimeMethodHandle methodHandle = moduleHandle.ResolveMethodHandle((int)methodToken);
-        nint ptr = methodHandle.GetFunctionPointer();
+        System.IntPtr ptr = methodHandle.GetFunctionPointer();
         return (delegate*<void*>)ptr.ToPointer();
     }
 

@@ -9,7 +9,7 @@ partial class Module1 {
     /// Native CRT entries are bound through the mixed module itself, which is why the library and
     /// entry names are empty here.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="_amsg_exit",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern void _amsg_exit(int p0);
@@ -23,7 +23,7 @@ partial class Module1 {
     /// <summary>
     /// Called with the StdCall convention, unlike the Cdecl helpers around it.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("",EntryPoint=" Sleep",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="Sleep",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern void Sleep(uint p0);
@@ -33,19 +33,19 @@ partial class Module1 {
     /// Reports a load failure using the message text and the exception that caused it; the
     /// exception may be null.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-    [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern void ii(string p0,System.Exception p1);
+    public static void ii(string p0,System.Exception p1)
+    {
+        throw new System.Exception(p0, p1);
+    }
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-    [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern void ii(string p0);
+    public static void ii(string p0)
+    {
+        throw new System.Exception(p0);
+    }
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="ij",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern void ij();
@@ -54,46 +54,47 @@ partial class Module1 {
     /// <summary>
     /// Takes the original load exception and the one raised during cleanup, which may be null.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-    [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern void ik(System.Exception p0,System.Exception p1);
+    public static void ik(System.Exception p0,System.Exception p1)
+    {
+        throw new System.Exception(p0?.Message, p1 ?? p0);
+    }
 
 
     /// <summary>
     /// Registers the handler for the unload events; InitializeUnloadEvents passes DomainUnload.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
-    [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern void io(System.EventHandler p0);
+    public static void io(System.EventHandler p0)
+    {
+        System.AppDomain.CurrentDomain.DomainUnload += p0;
+        System.AppDomain.CurrentDomain.ProcessExit += p0;
+    }
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="_cexit",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern void _cexit();
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="terminate",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern void terminate();
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="__FrameUnwindFilter",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="iq",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe void iq(Hex.Error* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="ir",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe Hex.Error* ir(Hex.Error* p0,z p1);
@@ -102,67 +103,67 @@ partial class Module1 {
     /// <summary>
     /// The ThisCall imports take the native object pointer as their first parameter.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="it",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe Hex.Error* it(Hex.Error* p0,uint p1);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="iu",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe void iu(Hex.Error* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="iv",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe sbyte* iv(std.ab* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="iw",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe uint iw(std.ab* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="ix",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe std.ab* ix(std.ab* p0,sbyte* p1,uint p2);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="delete",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe void delete(void* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="ix",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe std.ab* ix(std.ab* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="iy",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe void iy(std.ab* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="iz",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe uint iz(sbyte* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="ja",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* ja(Hex.Tag* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="ir",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe Hex.Error* ir(Hex.Error* p0,sbyte* p1);
@@ -173,7 +174,7 @@ partial class Module1 {
     public static extern unsafe void* jb(uint p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="ir",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe Hex.Error* ir(Hex.Error* p0,std.ab* p1);
@@ -183,6 +184,7 @@ partial class Module1 {
     /// Called after ic or jh when an Asm or proxy is torn down, taking the inner pointer at offset
     /// 16 or 8.
     /// </summary>
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="jc",CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged|System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe void jc(Attachment* p0);
@@ -193,25 +195,25 @@ partial class Module1 {
     public static extern unsafe void jd(Attachment* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="je",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe void je(void* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="_purecall",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern int _purecall();
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="jf",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe void jf(Hex.Component* p0,Hex.Error* p1);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="jg",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe void jg(Hex.Component* p0,std.au* p1);
@@ -220,7 +222,7 @@ partial class Module1 {
     /// <summary>
     /// Native operator new; CreateAsm passes 24 for a proxy and checks the result for null.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="new ",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="new",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* @new(uint p0);
@@ -229,13 +231,13 @@ partial class Module1 {
     /// <summary>
     /// Destroys the native component; DestroyAsm and DestroyAsmAttachment both use it.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="jh",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe void jh(Hex.Component* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("",EntryPoint="",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="ji",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     public static extern unsafe Hex.Component* ji(Hex.Component* p0,int p1);

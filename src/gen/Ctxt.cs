@@ -61,11 +61,15 @@ using Mpl.Run;
 	    }
 	    m_record.LdVal(emit);
 	    emit.emit_word(m_index);
-	    emit.emit_call(0, OpCodes.Call, Primitive.m_stelem_vec);
+	    emit.emit_call(null, OpCodes.Call, Primitive.m_stelem_vec);
 	}
     }
 
     class TopLevelElementVar : ElementVar {
+	public TopLevelElementVar(string nm, MetaObj rec, int index, Type unbox) : base(nm, rec, index, unbox) { }
+
+	public unsafe TopLevelElementVar(void * v, MetaObj rec, int index, Type unbox) : base(v, rec, index, unbox) { }
+
 	/// <summary>
 	/// For a module-level element the ordinal is its index in the record.
 	/// </summary>
@@ -323,6 +327,7 @@ using Mpl.Run;
 	    m_BlockValue = DefineLetVar(IlAsm.NewName("try"), m_type);
 	    Label label = bcasm.Emitter().emit_begin_exception_block();
 	    m_label_1 = label;
+	    m_label_2 = bcasm.Emitter().new_label();
 	}
 	
 	public override void EndCtxt(IlAsm bcasm) {

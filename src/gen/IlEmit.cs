@@ -365,7 +365,7 @@ public void emit_end_exception_block()
 /// </summary>
 public unsafe void emit_call(Hex.Tag *einfo, OpCode op, MethodInfo mi)
         {   if (m_tracing && einfo != null && Module1.ja(einfo) != null) {
-            emit_word(Module1.ja(einfo));
+            emit_word((int)Module1.ja(einfo));
             m_einfo_local.StVal(this);
             if (m_reachable) m_il.Emit(op, mi);
             OpCode i = OpCodes.Ldc_I4_0;

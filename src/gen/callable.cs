@@ -34,6 +34,14 @@ internal abstract class Callable: MetaObj {
     /// When may_emit is true, the method may be emitted so that a MethodInfo can be returned.
     /// EmitDelegateValue and EmitFunctionValue always pass true.
     /// </summary>
+    public unsafe Callable(IlEmit e, void* f) : base(f) { m_ilasm = e.IlAssembler(); }
+
+    public Callable(gen.IlAsm ilasm, string nm) : base(nm) { m_ilasm = ilasm; }
+
+    public unsafe Callable(gen.IlAsm ilasm, void* v) : base(v) { m_ilasm = ilasm; }
+
+    public Callable(string nm, MethodInfo mi) : base(nm) { m_method = mi; }
+
     public abstract MethodInfo GetMethod(bool may_emit);
     public abstract System.Type ReturnType();
     public abstract System.Type[] MplParameterTypes();

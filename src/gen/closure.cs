@@ -15,6 +15,8 @@ internal class Closure: MetaObj {
     private gen.IlAsm  m_ilasm;
     private System.Collections.Queue  m_queue;
 #pragma warning restore 169
+    public Closure(gen.IlAsm ilasm) { m_ilasm = ilasm; }
+
     public virtual unsafe MetaObj DefineVariable(void* f)
     { gen.IlAsm.Raise("not implemented"); return null;} // needed by translator also given names
 
