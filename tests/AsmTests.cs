@@ -8,15 +8,66 @@ using Xunit;
 
 /// <summary>Jobs 1 to 3: the assembler's life, module code and literals.</summary>
 public unsafe class AsmTests {
-    static readonly z numT = Nodes.Type("Mpl.Run.NumVal");
+    static readonly z intT = Nodes.Type("System.Int32"), numT = Nodes.Type("Mpl.Run.NumVal");
 
     [Fact]
     public void CreateAsmInBothModesAndDestroyEachWay() {
+        int before = Module1.eo;
         Asm* light = Module1.CreateAsm(Module1.@new(4), Nodes.Info, true, false);
-        int handle = ((int*)light)[2];
-        Assert.IsType<IlAsm>(GCHandle.FromIntPtr((IntPtr)handle).Target);
+        Assert.IsType<IlAsm>(GCHandle.FromIntPtr((IntPtr)((int*)light)[2]).Target);
+        Assert.Equal(before, ((int*)light)[3]);
         Assert.Equal((int)light, Module1.eo);
+        Module1.Push((AsmProxy*)light, 1.0, 0.0);
+        Module1.Return((AsmProxy*)light);
+        Module1.Finish((AsmProxy*)light);
+        Assert.Equal(before, Module1.eo);
         Module1.DestroyAsmProxy((AsmProxy*)light);
         Assert.Equal((IntPtr)light, (IntPtr)Module1.@new(24));
+        Module1.delete(light);
+
+        var tb = System.AppDomain.CurrentDomain.DefineDynamicAssembly(new System.Reflection.AssemblyName("m"), System.Reflection.Emit.AssemblyBuilderAccess.Run).DefineDynamicModule("m").DefineType("M");
+        GCHandle h = GCHandle.Alloc(tb);
+        Asm* typed = Module1.CreateAsm((void*)GCHandle.ToIntPtr(h), Nodes.Info, false, false);
+        h.Free();
+        Module1.Push((AsmProxy*)typed, 1.0, 0.0);
+        Module1.Return((AsmProxy*)typed);
+        Module1.Finish((AsmProxy*)typed);
+        GCHandle asm = GCHandle.FromIntPtr((IntPtr)((int*)typed)[2]);
+        Module1.DestroyAsmAttachment(typed);
+        Assert.False(asm.IsAllocated && asm.Target != null);
+        Assert.Equal((IntPtr)typed, (IntPtr)Module1.@new(24));
+        Module1.delete(typed);
+    }
+
+    [Fact]
+    public void NullAllocationGivesNullProxy() {
+        var blocks = new System.Collections.Generic.List<IntPtr>();
+        void* b;
+        while ((b = Module1.@new(1 << 20)) != null)
+            blocks.Add((IntPtr)b);
+        while ((b = Module1.@new(24)) != null)
+            blocks.Add((IntPtr)b);
+        Assert.True(Module1.CreateAsm(null, Nodes.Info, true, false) == null);
+        foreach (IntPtr p in blocks)
+            Module1.delete((void*)p);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void ModuleVariablesAndLiterals(bool lightweight) {
+        void* x = Nodes.Var("x", intT, true), c = Nodes.Var("c", numT, true);
+        object r = Nodes.Run(lightweight, p => {
+            Module1.PushUnsigned(p, 40u);
+            Module1.BeginLet(p, x);
+            Module1.Push(p, 3.0, 4.0);
+            Module1.DynamicDef(p, c, 0);
+            Module1.BeginApp(p, 5, Nodes.Fn(numT, numT, numT), 2, false, null);
+            Module1.Push(p, c);
+            Module1.Push(p, 1.0, 0.0);
+            Module1.PopContext(p);
+            Module1.EndLet(p);
+        });
+        Assert.Equal(new NumVal(4, 4), r);
     }
 }
