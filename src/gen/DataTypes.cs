@@ -14,8 +14,9 @@ unsafe static class DataTypes {
 	const int CatVoid = 1, CatBool = 2, CatEnum = 3, CatOpaque = 4, CatData = 5, CatRecord = 6, CatObject = 7, CatTagged = 8, CatVoidp = 9;
 
 	/// <summary>
-	/// No visible constructor: opaque. One constructor: void when nullary, voidp when its fields are
-	/// all void, else a record. All nullary: bool for two, else an enum. One nullary and one with
+	/// No visible constructor: opaque, of span 1 (literal alternatives chain through one label).
+	/// One constructor: voidp when nullary (no value at all), void when its fields are all void (a
+	/// null), else a record. All nullary: bool for two, else an enum. One nullary and one with
 	/// fields: data (the nullary one is null). One field each, of distinct reference types: object.
 	/// Else tagged data objects.
 	/// </summary>
@@ -34,11 +35,11 @@ unsafe static class DataTypes {
 			seen[i] = p.Length == 1 ? p[0] : null;
 		}
 		if (span == 0)
-			return new DataRep(0, CatOpaque, IlAsm.ObjType());
+			return new DataRep(1, CatOpaque, IlAsm.ObjType());
 		if (span == 1 && nullary == 1)
-			return new DataRep(1, CatVoid, IlAsm.ObjType());
-		if (span == 1 && voids)
 			return new DataRep(1, CatVoidp, IlAsm.VoidType());
+		if (span == 1 && voids)
+			return new DataRep(1, CatVoid, IlAsm.ObjType());
 		if (span == 1)
 			return new DataRep(1, CatRecord, typeof(Data));
 		if (nullary == span)
@@ -59,9 +60,10 @@ unsafe static class DataTypes {
 		case CatBool:
 			return new BoolConstructor(bcasm, c);
 		case CatVoid:
+			return new NullConstructor(bcasm, c);
 		case CatData:
 			if (IlAsm.Arity(c) == 0)
-				return new NullConstructor(bcasm);
+				return new NullConstructor(bcasm, c);
 			break;
 		}
 		return new DataConstructor(bcasm, c);
@@ -69,14 +71,15 @@ unsafe static class DataTypes {
 }
 
 /// <summary>
-/// A nullary constructor represented by null.
+/// A constructor represented by null: nullary, or with void fields only (their arguments push nothing).
 /// </summary>
 unsafe class NullConstructor : Constructor {
-	public NullConstructor(IlAsm il) : base(il) { }
+	private Type[] m_fields;
+	public NullConstructor(IlAsm il, void** c) : base(il) { m_fields = IlAsm.GetConParameters(c); }
 	public override void LdVal(IlEmit emit) { emit.emit_instr(OpCodes.Ldnull); }
-	public override int Arity() { return 0; }
+	public override int Arity() { return m_fields.Length; }
 	public override Type ReturnType() { return IlAsm.ObjType(); }
-	public override Type[] MplParameterTypes() { return new Type[0]; }
+	public override Type[] MplParameterTypes() { return m_fields; }
 }
 
 /// <summary>
