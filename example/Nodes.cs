@@ -11,7 +11,7 @@ unsafe delegate void Program(AsmProxy* asm);
 
 unsafe static class Nodes {
     // A variable: name, type term, exported flag. A term: kind, text, part count, parts.
-    // A constructor: tag, arity, field terms. A data type: constructor count, constructors.
+    // A constructor: tag, arity, field terms. A data type (a term too): kind, constructor count, constructors.
     public static readonly AstInfo* Info = NewInfo();
 
     static AstInfo* NewInfo() {
@@ -77,7 +77,7 @@ unsafe static class Nodes {
         int[] w = new int[cons.Length];
         for (int i = 0; i < w.Length; i++)
             w[i] = (int)(long)cons[i];
-        return (void***)Words(cons.Length, Ptr(Words(w)));
+        return (void***)Words(IlAsm.TermData, cons.Length, Ptr(Words(w)));
     }
 
     /// <summary>A vector of 4-byte elements, as Module1.VectorSize reads it.</summary>
@@ -100,8 +100,8 @@ unsafe static class Nodes {
     static int ConTag(void** c) { return ((int*)c)[0]; }
     static int ConArity(void** c) { return ((int*)c)[1]; }
     static z ConField(void** c, int i) { z t; t.m_node = At(At(((int*)c)[2])[i]); return t; }
-    static int DataSize(void*** d) { return ((int*)d)[0]; }
-    public static void** DataCon(void*** d, int i) { return (void**)At(At(((int*)d)[1])[i]); }
+    static int DataSize(void*** d) { return ((int*)d)[1]; }
+    public static void** DataCon(void*** d, int i) { return (void**)At(At(((int*)d)[2])[i]); }
     static int TermKind(z t) { return ((int*)t.m_node)[0]; }
     static sbyte* TermText(z t) { return (sbyte*)At(((int*)t.m_node)[1]); }
     static int TermSize(z t) { return ((int*)t.m_node)[2]; }
