@@ -150,7 +150,21 @@ unsafe class IlCtor : Callable {
 	public override int Arity() { return m_sig.Length; }
 	public override Type ReturnType() { return m_ctor.DeclaringType; }
 	public override Type[] MplParameterTypes() { return m_sig; }
-	public override MethodInfo GetMethod(bool may_emit) { IlAsm.Raise("a constructor has no method"); return null; }
+	/// <summary>
+	/// A constructor used as a function value gets a method of the module closure that calls it.
+	/// </summary>
+	public override MethodInfo GetMethod(bool may_emit) {
+		if (m_method != null)
+			return m_method;
+		Type[] p = MethodParameterTypes();
+		IlGenMethod gm = Clo().CreateMethod(IlAsm.NewName(Name()), ReturnType(), p);
+		for (int i = p.Length - m_sig.Length; i < p.Length; i++)
+			gm.IlGen().Emit(OpCodes.Ldarg, (short)i);
+		gm.IlGen().Emit(OpCodes.Newobj, m_ctor);
+		gm.IlGen().Emit(OpCodes.Ret);
+		m_method = gm.Method();
+		return m_method;
+	}
 	public override void CallFunc(IlEmit emit, int nargs, bool tail, Tag* einfo, Type return_type, Type[] parameters) {
 		emit.emit_instr(OpCodes.Newobj, m_ctor);
 	}
