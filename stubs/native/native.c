@@ -34,6 +34,9 @@ void *new(unsigned n) {
     if (!h) {
         if ((size_t)(base + ARENA - top) < sizeof(hdr) + n) return NULL;
         h = (hdr *)top; h->size = n; top += sizeof(hdr) + n;
+    } else if (h->size >= n + 2 * sizeof(hdr)) { /* split off the rest, or a big free block goes to a small request */
+        hdr *rest = (hdr *)((char *)(h + 1) + n);
+        rest->size = h->size - n - sizeof(hdr); rest->used = 0; h->size = n;
     }
     h->used = 1;
     memset(h + 1, 0, h->size);
