@@ -50,5 +50,43 @@ unsafe static class Example {
             Module1.PopContext(p);
         });
         Console.WriteLine("fact 5 = " + result);
+
+        // let k = 10 in System.Convert.ToString(fix add n = n + k in add 32): a closure capturing k
+        void* k = Nodes.Var("k", intT), add = Nodes.Var("add", Nodes.Fn(intT, intT));
+        result = Nodes.Run(true, p => {
+            Module1.Push(p, 10);
+            Module1.BeginLet(p, k);
+            Module1.BeginApp(p, Nodes.Type("System.Convert.ToString(System.Int32)"), Nodes.Fn(intT, strT), 1, false, null);
+            Module1.BeginFix(p, false, Nodes.Vec((IntPtr)add), Nodes.Vec((IntPtr)k));
+            Module1.DefineFunction(p, 0, Nodes.Vec((IntPtr)n), null);
+            Module1.BeginFunction(p, Nodes.Vec((IntPtr)n), null);
+            Module1.BeginApp(p, 0, Nodes.Fn(intT, intT, intT), 2, false, null);
+            Module1.Push(p, n); Module1.Push(p, k);
+            Module1.PopContext(p);
+            Module1.Return(p);
+            Module1.EndFunction(p);
+            Module1.BeginFixBody(p);
+            Module1.BeginApp(p, add, Nodes.Fn(intT, intT), 1, false, null);
+            Module1.Push(p, 32);
+            Module1.PopContext(p);
+            Module1.EndFixBody(p);
+            Module1.EndFix(p);
+            Module1.PopContext(p);
+            Module1.EndLet(p);
+        });
+        Console.WriteLine("add 32 = " + result);
+
+        // try throw "boom" catch e -> e.Message
+        void* e = Nodes.Var("e", Nodes.Type("System.Exception"));
+        result = Nodes.Run(true, p => {
+            Module1.BeginExceptionBlock(p, strT);
+            Module1.Throw(p, Nodes.Str("boom"));
+            Module1.BeginCatchBlock(p, e);
+            Module1.BeginApp(p, Nodes.Type("System.Exception.get_Message"), Nodes.Fn(Nodes.Type("System.Exception"), strT), 1, false, null);
+            Module1.Push(p, e);
+            Module1.PopContext(p);
+            Module1.EndExceptionBlock(p);
+        });
+        Console.WriteLine("caught: " + result);
     }
 }
