@@ -46,12 +46,13 @@ unsafe class MetaObj {
 	public virtual object Invoke(object[] args) { IlAsm.Raise("not implemented"); return null; }
 
 	/// <summary>
-	/// Loads the function object; more than maxargs arguments go into a new object array.
+	/// Loads the function object; more than maxargs arguments go into a new object array. The
+	/// function value that CtxtApp.BegArgs saved in a temporary (no variable) gets its array there.
 	/// </summary>
 	public virtual void LdFuncArg(IlEmit emit, Type return_type, Type[] parameters) {
 		LdVal(emit);
 		emit.emit_instr(OpCodes.Castclass, IlAsm.FcnType());
-		if (parameters.Length > maxargs()) {
+		if (parameters.Length > maxargs() && m_var != null) {
 			emit.emit_word(parameters.Length);
 			emit.emit_instr(OpCodes.Newarr, typeof(object));
 		}
