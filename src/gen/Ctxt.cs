@@ -352,7 +352,14 @@ using Mpl.Run;
 		m_BlockValue.LdVal(emit);
 		// Code placed right after the block belongs to the return path. A fall-through that used
 		// the second label resumes here and reloads the value.
-		if (m_ret != 0) {
+		if (m_ret == 2) {
+		    // The body fell through to the block's end first, so the return path is out of line.
+		    Label k = emit.emit_label_ref(OpCodes.Br);
+		    emit.emit_label_def(m_label_2);
+		    m_BlockValue.LdVal(emit);
+		    bcasm.Return();
+		    emit.emit_label_def(k);
+		} else if (m_ret != 0) {
 		    bcasm.Return();
 		    if (m_fallthrough != 0) {
 			Label t = FallThroughLabel(emit);

@@ -215,10 +215,13 @@ unsafe class IlAsm {
 		c.BegCtxt(this);
 	}
 
+	/// <summary>
+	/// The parent is current while the context ends, so a return it emits (CtxtTry) goes outward.
+	/// </summary>
 	public void PopCtxt() {
 		Ctxt c = m_ctxt;
-		c.EndCtxt(this);
 		m_ctxt = c.Parent();
+		c.EndCtxt(this);
 	}
 
 	public void Return() { m_ctxt.EmitReturn(m_emit); }
