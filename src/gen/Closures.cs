@@ -50,6 +50,8 @@ unsafe class ModuleRecordClo : Closure {
 	public override MetaObj DefineFunctionValue(Callable func, int ty) { return DfvImplementation(func, ty); }
 
 	public override void FinishClosure(IlAsm bcasm, bool region) {
+		if (region)
+			m_update.EmitEpilog(bcasm);
 		m_record = new object[m_count];
 		foreach (DictionaryEntry e in m_constants)
 			m_record[(int)e.Key] = e.Value;
@@ -77,6 +79,7 @@ unsafe class ModuleRecordClo : Closure {
 unsafe class ModuleTypeClo : Closure {
 	private TypeBuilder m_tb;
 	private ArrayList m_constants = new ArrayList();
+	private IlEmit m_update;
 
 	public ModuleTypeClo(IlAsm ilasm, TypeBuilder tb) : base(ilasm) { m_tb = tb; }
 
@@ -110,9 +113,11 @@ unsafe class ModuleTypeClo : Closure {
 
 	public override MethodFunction NewMethodFunction(void* f, Closure c) { return new MethodFunction(f, c); }
 
-	public override IlEmit Update() { return DefineMethodFunction("Update", IlAsm.ObjType(), new Type[0]); }
+	public override IlEmit Update() { return m_update = DefineMethodFunction("Update", IlAsm.ObjType(), new Type[0]); }
 
 	public override void FinishClosure(IlAsm bcasm, bool region) {
+		if (region)
+			m_update.EmitEpilog(bcasm);
 		if (m_constants.Count == 0)
 			return;
 		ILGenerator il = m_tb.DefineTypeInitializer().GetILGenerator();
@@ -185,6 +190,8 @@ unsafe class MethodFunction : IlEmit {
 	private MetaObj[] m_env;
 	private Label m_start;
 	private FixClo m_group;
+	private LocalBuilder m_result;
+	private Label m_end;
 
 	public MethodFunction(string nm, Closure clo, Type ret, Type[] ps) : base(nm, clo, null) {
 		m_ret = ret;
@@ -194,7 +201,14 @@ unsafe class MethodFunction : IlEmit {
 
 	public MethodFunction(void* f, Closure clo) : base(f, clo, null) { }
 
-	public MethodFunction(void* f, IlEmit e, FixClo group) : base(f, e) { m_group = group; }
+	/// <summary>
+	/// An inline function returns the way the code around it does.
+	/// </summary>
+	public MethodFunction(void* f, IlEmit e, FixClo group) : base(f, e) {
+		m_group = group;
+		m_result = ((MethodFunction)e).m_result;
+		m_end = ((MethodFunction)e).m_end;
+	}
 
 	void Define(string nm) {
 		IlGenMethod gm = m_clo.CreateMethod(nm, m_ret, MethodParameterTypes());
@@ -276,20 +290,58 @@ unsafe class MethodFunction : IlEmit {
 	}
 
 	/// <summary>
-	/// Marks the start of the body; a function's prolog probes the stack, and a traced one gets its
-	/// trace-info local.
+	/// A traced body gets its trace-info local, and a function's prolog probes the stack before the
+	/// start that self tail calls jump to. In the region format code follows every call (the stack
+	/// probe, the value assertion), so no call is a tail call; the update code is traced and runs in
+	/// a protected region that EmitEpilog closes.
 	/// </summary>
 	public override void EmitProlog(IlAsm bcasm, bool function) {
-		emit_label_def(m_start);
+		if (bcasm.CompilationFlags(1)) {
+			SetProtected(true);
+			if (!function) {
+				EnableTracing(true);
+				m_result = DefineLocal(m_ret);
+				m_end = emit_begin_exception_block();
+			}
+		}
 		if (m_tracing && m_einfo_local == null)
 			m_einfo_local = MetaObj.NewMetaObj("einfo", DefineLocal(IlAsm.IntType()));
 		if (function)
 			EmitStackProbe(bcasm, true);
+		emit_label_def(m_start);
 	}
 
+	/// <summary>
+	/// A function still open returns. The region format's update code ends its protected region: a
+	/// runtime error escaping it is rethrown with the tag of the call in progress, then the result
+	/// is returned.
+	/// </summary>
 	public override void EmitEpilog(IlAsm bcasm) {
-		if (Reachable())
-			bcasm.Return();
+		if (m_result == null || m_group != null) {
+			if (Reachable()) {
+				EmitStackProbe(bcasm, false);
+				bcasm.Return();
+			}
+			return;
+		}
+		emit_begin_catch_block(typeof(Exception));
+		m_einfo_local.LdVal(this);
+		emit_rethrow();
+		emit_end_exception_block();
+		Ldloc(m_result);
+		base.EmitReturn();
+	}
+
+	/// <summary>
+	/// Inside the update code's protected region a return leaves it with the result.
+	/// </summary>
+	public override void EmitReturn() {
+		if (m_result == null) {
+			base.EmitReturn();
+			return;
+		}
+		Stloc(m_result);
+		emit_leave(m_end);
 	}
 
 	/// <summary>
