@@ -11,6 +11,7 @@ public unsafe class RegionTests {
 	static readonly void*** Bool = Nodes.DataType((IntPtr)Nodes.Con(0), (IntPtr)Nodes.Con(1));
 	static readonly void* n = Nodes.Var("n", I);
 	static z ft;
+	static readonly z Concat = Nodes.Type("System.String.Concat(System.String, System.String)"), ToStr = Nodes.Type("System.Convert.ToString(System.Int32)");
 	public static NumVal Undefined;
 
 	static void Call(AsmProxy* p, z f, z ty, bool tail, int tag, params Action[] args) {
@@ -25,7 +26,7 @@ public unsafe class RegionTests {
 		Module1.PopContext(p);
 	}
 
-	static void Str(AsmProxy* p, int tag, void* v) { Call(p, Nodes.Type("System.Convert.ToString(System.Int32)"), Nodes.Fn(I, S), true, tag, () => Module1.Push(p, v)); }
+	static void Str(AsmProxy* p, int tag, void* v) { Call(p, ToStr, Nodes.Fn(I, S), true, tag, () => Module1.Push(p, v)); }
 
 	// fix f n = case n < 1 of true -> lo | false -> hi in top
 	static object Run(bool lw, bool region, z r, Code lo, Code hi, Code top) {
@@ -52,7 +53,7 @@ public unsafe class RegionTests {
 	static RuntimeError Fail(bool lw, bool region, int t) {
 		Rts.stack_depth = 10000;
 		return Assert.Throws<RuntimeError>(() => Run(lw, region, S, (p, f) => Module1.Throw(p, Nodes.Str("boom")), (p, f) => Str(p, 9, n),
-			(p, f) => Call(p, Nodes.Type("System.String.Concat(System.String, System.String)"), Nodes.Fn(S, S, S), false, 0,
+			(p, f) => Call(p, Concat, Nodes.Fn(S, S, S), false, 0,
 				() => F(p, f, 5, () => Module1.Push(p, 1)), () => F(p, f, t, () => Module1.Push(p, 0)))));
 	}
 

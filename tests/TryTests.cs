@@ -8,12 +8,14 @@ public unsafe class TryTests {
 	static readonly z S = Nodes.Type("System.String"), I = Nodes.Type("System.Int32"), E = Nodes.Type("System.Exception");
 	static readonly void*** Bool = Nodes.DataType((IntPtr)Nodes.Con(0), (IntPtr)Nodes.Con(1));
 	static readonly void* e = Nodes.Var("e", E);
+	static readonly z Concat = Nodes.Type("System.String.Concat(System.String, System.String)"), ToStr = Nodes.Type("System.Convert.ToString(System.Int32)");
+	static readonly z Msg = Nodes.Type("System.Exception.get_Message"), Sub = Nodes.Type("Mpl.Run.Primitive.ISub");
 
 	static void Str(AsmProxy* p, string s) { Module1.Push(p, Nodes.Type(s)); }
 
 	// f(args): a foreign method or a module function.
-	static void Call(AsmProxy* p, string f, z ty, bool tail, params Action[] args) {
-		Module1.BeginApp(p, Nodes.Type(f), ty, args.Length, tail, null);
+	static void Call(AsmProxy* p, z f, z ty, bool tail, params Action[] args) {
+		Module1.BeginApp(p, f, ty, args.Length, tail, null);
 		foreach (Action a in args) a();
 		Module1.PopContext(p);
 	}
@@ -39,7 +41,7 @@ public unsafe class TryTests {
 		Module1.EndExceptionBlock(p);
 	}
 
-	static void Message(AsmProxy* p) { Call(p, "System.Exception.get_Message", Nodes.Fn(E, S), false, () => Module1.Push(p, e)); }
+	static void Message(AsmProxy* p) { Call(p, Msg, Nodes.Fn(E, S), false, () => Module1.Push(p, e)); }
 
 	[Theory]
 	[InlineData(true)]
@@ -51,7 +53,7 @@ public unsafe class TryTests {
 
 	// (try (case n < 1 of true -> a | false -> b) catch e -> h) + "!"
 	static object Block(bool lightweight, int n, Action<IntPtr> a, Action<IntPtr> b, Action<IntPtr> h) {
-		return Nodes.Run(lightweight, p => Call(p, "System.String.Concat(System.String, System.String)", Nodes.Fn(S, S, S), false,
+		return Nodes.Run(lightweight, p => Call(p, Concat, Nodes.Fn(S, S, S), false,
 			() => Try(p, () => If(p, () => Module1.Push(p, n), () => a((IntPtr)p), () => b((IntPtr)p)), () => h((IntPtr)p)),
 			() => Str(p, "!")));
 	}
@@ -86,8 +88,8 @@ public unsafe class TryTests {
 			Module1.BeginFunction(p, Nodes.Vec((IntPtr)n), null);
 			// the self tail call leaves the region; the tail call in the handler gets no tail prefix
 			Try(p, () => If(p, () => Module1.Push(p, n), () => Module1.Throw(p, Nodes.Str("boom")),
-				() => { Module1.BeginApp(p, f, Nodes.Fn(I, S), 1, true, null); Call(p, "Mpl.Run.Primitive.ISub", Nodes.Fn(I, I, I), false, () => Module1.Push(p, n), () => Module1.Push(p, 1)); Module1.PopContext(p); }),
-				() => { Call(p, "System.String.Concat(System.String, System.String)", Nodes.Fn(S, S, S), true, () => Message(p), () => Call(p, "System.Convert.ToString(System.Int32)", Nodes.Fn(I, S), false, () => Module1.Push(p, n))); Module1.Return(p); });
+				() => { Module1.BeginApp(p, f, Nodes.Fn(I, S), 1, true, null); Call(p, Sub, Nodes.Fn(I, I, I), false, () => Module1.Push(p, n), () => Module1.Push(p, 1)); Module1.PopContext(p); }),
+				() => { Call(p, Concat, Nodes.Fn(S, S, S), true, () => Message(p), () => Call(p, ToStr, Nodes.Fn(I, S), false, () => Module1.Push(p, n))); Module1.Return(p); });
 			Module1.EndFunction(p);
 			Module1.BeginFixBody(p);
 			Module1.BeginApp(p, f, Nodes.Fn(I, S), 1, false, null);
