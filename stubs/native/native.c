@@ -31,11 +31,6 @@ void *new(unsigned n) {
     hdr *h = NULL;
     for (char *b = base; b < top && !h; b += sizeof(hdr) + ((hdr *)b)->size)
         if (!((hdr *)b)->used && ((hdr *)b)->size >= n) h = (hdr *)b;
-    if (h && h->size >= n + 2 * sizeof(hdr)) { /* a free block is split: the rest stays free */
-        hdr *rest = (hdr *)((char *)(h + 1) + n);
-        rest->size = h->size - n - sizeof(hdr); rest->used = 0;
-        h->size = n;
-    }
     if (!h) {
         if ((size_t)(base + ARENA - top) < sizeof(hdr) + n) return NULL;
         h = (hdr *)top; h->size = n; top += sizeof(hdr) + n;
