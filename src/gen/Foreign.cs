@@ -23,7 +23,7 @@ namespace gen {
 			System.Type type = FindType(name);
 			if (type != null)
 			{
-				ConstructorInfo ci = sig != null ? type.GetConstructor(sig) : type.GetConstructors()[0];
+				ConstructorInfo ci = sig != null ? type.GetConstructor(sig) : System.Array.Find(type.GetConstructors(), c => true);
 				if (ci == null)
 					return null;
 				System.Type[] p = System.Array.ConvertAll(ci.GetParameters(), x => x.ParameterType);

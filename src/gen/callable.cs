@@ -30,10 +30,6 @@ internal abstract class Callable: MetaObj {
     protected System.Type[] m_delegate_params;
 #pragma warning restore 169
 
-    /// <summary>
-    /// When may_emit is true, the method may be emitted so that a MethodInfo can be returned.
-    /// EmitDelegateValue and EmitFunctionValue always pass true.
-    /// </summary>
     public unsafe Callable(IlEmit e, void* f) : base(f) { m_ilasm = e.IlAssembler(); }
 
     public Callable(gen.IlAsm ilasm, string nm) : base(nm) { m_ilasm = ilasm; }
@@ -42,6 +38,10 @@ internal abstract class Callable: MetaObj {
 
     public Callable(string nm, MethodInfo mi) : base(nm) { m_method = mi; }
 
+    /// <summary>
+    /// When may_emit is true, the method may be emitted so that a MethodInfo can be returned.
+    /// EmitDelegateValue and EmitFunctionValue always pass true.
+    /// </summary>
     public abstract MethodInfo GetMethod(bool may_emit);
     public abstract System.Type ReturnType();
     public abstract System.Type[] MplParameterTypes();
