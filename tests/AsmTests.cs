@@ -70,4 +70,26 @@ public unsafe class AsmTests {
         });
         Assert.Equal(new NumVal(4, 4), r);
     }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void ComplexConstantsAreDefinedOncePerModuleAndZeroAndOneReuseNumVal(bool lightweight) {
+        void** four = Nodes.Con(0, numT, numT, numT, numT);
+        void*** quad = Nodes.DataType((IntPtr)four);
+        var r = (Data)Nodes.Run(lightweight, p => {
+            Module1.GetDataRep(p, quad);
+            Module1.BeginApp(p, four, Nodes.Fn(numT, numT, numT, numT, Nodes.Data(quad)), 4, false, null);
+            foreach (var c in new[] { (3.0, 4.0), (3.0, 4.0), (1.0, 0.0), (0.0, 0.0) }) {
+                Module1.BeginArg(p, numT);
+                Module1.Push(p, c.Item1, c.Item2);
+                Module1.EndArg(p, numT);
+            }
+            Module1.PopContext(p);
+        });
+        Assert.Equal(new NumVal(3, 4), r.Fields[0]);
+        Assert.Same(r.Fields[0], r.Fields[1]);
+        Assert.Same(NumVal.One, r.Fields[2]);
+        Assert.Same(NumVal.Zero, r.Fields[3]);
+    }
 }
