@@ -160,9 +160,7 @@ public unsafe class FunctionTests {
                 Fix(p, false, Vec(P(f), P(f5)), Vec(P(k)), new[] { Vec(P(n)), Vec(P(a), P(b), P(c), P(d), P(e)) },
                     new[] { () => Let(p, m, Prim(p, 0, III, Var(p, n), Var(p, k)), Var(p, m)), Prim(p, 0, III, Var(p, a), Var(p, k)) }, () =>
                     Let(p, g, Var(p, f), Prim(p, 0, III, Prim(p, 0, III, Call(p, g, II, false, Int(p, 5)), Call(p, f, II, false, Int(p, 1))),
-                        // Mono cannot take the token of a DynamicMethod: a closure of more than maxargs
-                        // parameters is a value in type mode only.
-                        lightweight ? Int(p, 11) : () => {
+                        () => {
                             Module1.BeginApp(p, I5, 5, false, null);
                             Module1.Push(p, f5);
                             Module1.BeginArgs(p);

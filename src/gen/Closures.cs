@@ -274,6 +274,21 @@ unsafe class MethodFunction : IlEmit {
 	}
 
 	/// <summary>
+	/// IL cannot take the token of a DynamicMethod, so in lightweight mode a function of more than
+	/// maxargs parameters is built from its delegate in the record too.
+	/// </summary>
+	public override void EmitFunctionValue(IlEmit emit) {
+		if (Arity() <= maxargs() || m_clo.StaClosureType() == null) {
+			base.EmitFunctionValue(emit);
+			return;
+		}
+		LdDelegate(emit);
+		bool clo = LdClosureRecord(emit);
+		emit.emit_word(Arity() + (clo ? 1 : 0));
+		emit.emit_instr(OpCodes.Newobj, clo ? Mpl.Run.Function.CloCtor(ClosureType()) : Mpl.Run.Function.FcnCtor);
+	}
+
+	/// <summary>
 	/// An inline function is reached by storing the arguments and jumping, and so is a function
 	/// that calls itself in tail position; anything else is a call.
 	/// </summary>
