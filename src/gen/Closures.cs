@@ -83,8 +83,6 @@ unsafe class ModuleTypeClo : Closure {
 
 	public ModuleTypeClo(IlAsm ilasm, TypeBuilder tb) : base(ilasm) { m_tb = tb; }
 
-	public override ModuleBuilder Builder() { return (ModuleBuilder)m_tb.Module; }
-
 	FieldInfo DefineField(string nm, Type ty) {
 		return ty == IlAsm.VoidType() ? null : m_tb.DefineField(nm, ty, FieldAttributes.Public | FieldAttributes.Static);
 	}
@@ -245,8 +243,6 @@ unsafe class MethodFunction : IlEmit {
 	static void* Param(aa args, int i) { return (void*)(uint)((int*)args.m_begin)[i]; }
 
 	public override MetaObj[] CreateParameterEnv(aa args) { return m_env; }
-
-	public override MethodFunction GetMethodFunction() { return this; }
 
 	public override MethodInfo GetMethod(bool may_emit) { return m_mi; }
 
