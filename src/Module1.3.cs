@@ -6,8 +6,7 @@ partial class Module1 {
 
 
     /// <summary>
-    /// Native CRT entries are bound through the mixed module itself, which is why the library and
-    /// entry names are empty here.
+    /// Native CRT entries are bound to the native stand-in library by their own names.
     /// </summary>
     [System.Runtime.InteropServices.DllImport("native",EntryPoint="_amsg_exit",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]

@@ -57,18 +57,28 @@ public unsafe class AsmTests {
     [InlineData(false)]
     public void ModuleVariablesAndLiterals(bool lightweight) {
         void* x = Nodes.Var("x", intT, true), c = Nodes.Var("c", numT, true);
-        object r = Nodes.Run(lightweight, p => {
+        void** pair = Nodes.Con(0, intT, numT);
+        void*** pairT = Nodes.DataType((IntPtr)pair);
+        var r = (Data)Nodes.Run(lightweight, p => {
+            Module1.GetDataRep(p, pairT);
             Module1.PushUnsigned(p, 40u);
             Module1.BeginLet(p, x);
             Module1.Push(p, 3.0, 4.0);
             Module1.DynamicDef(p, c, 0);
+            Module1.BeginApp(p, pair, Nodes.Fn(intT, numT, Nodes.Data(pairT)), 2, false, null);
+            Module1.BeginArg(p, intT);
+            Module1.Push(p, x);
+            Module1.EndArg(p, intT);
+            Module1.BeginArg(p, numT);
             Module1.BeginApp(p, 5, Nodes.Fn(numT, numT, numT), 2, false, null);
             Module1.Push(p, c);
             Module1.Push(p, 1.0, 0.0);
             Module1.PopContext(p);
+            Module1.EndArg(p, numT);
+            Module1.PopContext(p);
             Module1.EndLet(p);
         });
-        Assert.Equal(new NumVal(4, 4), r);
+        Assert.Equal(new object[] { 40, new NumVal(4, 4) }, r.Fields);
     }
 
     [Theory]

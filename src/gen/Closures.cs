@@ -41,8 +41,6 @@ unsafe class ModuleRecordClo : Closure {
 
 	public override MethodFunction NewMethodFunction(string nm, Closure c, Type ty, Type[] tys) { return new MethodFunction(nm, c, ty, tys); }
 
-	public override MethodFunction NewMethodFunction(void* f, Closure c) { return new MethodFunction(f, c); }
-
 	public override IlEmit Update() { return m_update = DefineMethodFunction("update", IlAsm.ObjType(), new Type[0]); }
 
 	public override Delegate UpdateDelegate() { return ((DynamicMethod)m_update.GetMethod(false)).CreateDelegate(typeof(Func<object>), m_record); }
@@ -108,8 +106,6 @@ unsafe class ModuleTypeClo : Closure {
 	}
 
 	public override MethodFunction NewMethodFunction(string nm, Closure c, Type ty, Type[] tys) { return new MethodFunction(nm, c, ty, tys); }
-
-	public override MethodFunction NewMethodFunction(void* f, Closure c) { return new MethodFunction(f, c); }
 
 	public override IlEmit Update() { return m_update = DefineMethodFunction("Update", IlAsm.ObjType(), new Type[0]); }
 

@@ -37,8 +37,6 @@ namespace Mpl.Run
         /// <summary>The Apply overload for that many arguments.</summary>
         public static MethodInfo GetCallMethod(Type returnType, Type[] parameters) =>
             typeof(Function).GetMethod("Apply", parameters.Length > MaxArgs ? new[] { typeof(object[]) } : Array.ConvertAll(parameters, _ => typeof(object)));
-        /// <summary>Arguments still expected.</summary>
-        public int Arity() => arity - held.Length;
 
         /// <summary>Applies to no arguments.</summary>
         public object Apply() => Call(new object[0]);

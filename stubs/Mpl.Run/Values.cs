@@ -14,16 +14,6 @@ namespace Mpl.Run
         public NumVal(double re, double im) { Re = re; Im = im; }
         /// <summary>Complex sum.</summary>
         public static NumVal operator +(NumVal a, NumVal b) => new NumVal(a.Re + b.Re, a.Im + b.Im);
-        /// <summary>Complex difference.</summary>
-        public static NumVal operator -(NumVal a, NumVal b) => new NumVal(a.Re - b.Re, a.Im - b.Im);
-        /// <summary>Complex product.</summary>
-        public static NumVal operator *(NumVal a, NumVal b) => new NumVal(a.Re * b.Re - a.Im * b.Im, a.Re * b.Im + a.Im * b.Re);
-        /// <summary>Complex quotient.</summary>
-        public static NumVal operator /(NumVal a, NumVal b)
-        {
-            double d = b.Re * b.Re + b.Im * b.Im;
-            return new NumVal((a.Re * b.Re + a.Im * b.Im) / d, (a.Im * b.Re - a.Re * b.Im) / d);
-        }
         /// <summary>Equality by value.</summary>
         public override bool Equals(object o) => o is NumVal n && n.Re == Re && n.Im == Im;
         /// <summary>Hash by value.</summary>
