@@ -49,11 +49,13 @@ public unsafe class CaseTests {
 
     /// <summary>
     /// case scrutinee of alts. An alternative is "cK" (constructor K, nothing bound), "bK" (its fields
-    /// bound, yields the first), "lK" (its value bound by a let and yielded), "iN"/"fX" (int/double
-    /// literal) or "d" (default); those that bind nothing yield their own text.
+    /// bound, yields the first), "eK" (none of its fields bound), "lK" (its value bound by a let and
+    /// yielded), "iN"/"fX" (int/double literal) or "d" (default); those that bind nothing yield their own text.
     /// </summary>
-    static object Case(Ty t, Program scrut, params string[] alts) {
-        return Nodes.Run(true, p => {
+    static object Case(Ty t, Program scrut, params string[] alts) { return Case(true, t, scrut, alts); }
+
+    static object Case(bool lightweight, Ty t, Program scrut, params string[] alts) {
+        return Nodes.Run(lightweight, p => {
             Module1.GetDataRep(p, t.dt);
             scrut(p);
             Module1.BeginCase(p, t.dt, alts.Length);
@@ -68,11 +70,11 @@ public unsafe class CaseTests {
                     Module1.BeginAlt(p, double.Parse(n, CultureInfo.InvariantCulture));
                 else {
                     int k = int.Parse(n);
-                    if (a[0] == 'b') {
-                        IntPtr[] vs = new IntPtr[t.f[k].Length];
+                    if (a[0] == 'b' || a[0] == 'e') {
+                        IntPtr[] vs = new IntPtr[a[0] == 'b' ? t.f[k].Length : 0];
                         for (int i = 0; i < vs.Length; i++)
                             vs[i] = (IntPtr)Nodes.Var("x" + i, t.f[k][i]);
-                        v = (void*)vs[0];
+                        v = vs.Length > 0 ? (void*)vs[0] : null;
                         Module1.BeginAlt(p, t.C(k), Nodes.Vec(vs));
                     } else
                         Module1.BeginAlt(p, t.C(k));
@@ -168,6 +170,19 @@ public unsafe class CaseTests {
         Ty[] all = { unit, boolean, e, opaque, list, record, obj, tagged, voidp };
         for (int i = 0; i < all.Length; i++)
             Assert.Equal(i + 1, DataTypes.Rep(all[i].dt, Nodes.Info).m_category);
+    }
+
+    [Fact]
+    public void ObjectAndDataCategoriesInBothModes() {
+        var obj = new Ty(F(numT), F(strT));
+        var related = new Ty(F(Nodes.Type("System.IComparable")), F(strT));
+        var list = new Ty(F(), F(voidT));
+        foreach (bool m in new[] { true, false }) {
+            Assert.Equal(new NumVal(1, 2), Case(m, obj, p => obj.New(p, 0, q => Module1.Push(q, 1.0, 2.0)), "e1", "b0"));
+            Assert.Equal("e1", Case(m, obj, p => obj.New(p, 1, S("s")), "e1", "b0"));
+            Assert.Equal("s", Case(m, related, p => related.New(p, 1, S("s")), "e0", "b1"));
+            Assert.Equal("e1", Case(m, list, p => list.New(p, 1, q => new Ty(F()).New(q, 0)), "c0", "e1"));
+        }
     }
 
     [Fact]

@@ -17,8 +17,8 @@ unsafe static class DataTypes {
 	/// No visible constructor: opaque, of span 1 (literal alternatives chain through one label).
 	/// One constructor: voidp when nullary (no value at all), void when its fields are all void (a
 	/// null), else a record. All nullary: bool for two, else an enum. One nullary and one with
-	/// fields: data (the nullary one is null). One field each, of distinct reference types: object.
-	/// Else tagged data objects.
+	/// fields: data (the nullary one is null). One field each, of reference types none of which is
+	/// assignable to another (so an isinst chain tells them apart): object. Else tagged data objects.
 	/// </summary>
 	public static DataRep Rep(void*** dp, AstInfo* info) {
 		int span = info->GetDataSize(dp);
@@ -31,7 +31,7 @@ unsafe static class DataTypes {
 				nullary++;
 			foreach (Type t in p)
 				voids &= t == IlAsm.VoidType();
-			objects &= p.Length == 1 && !p[0].IsValueType && p[0] != IlAsm.ObjType() && Array.IndexOf(seen, p[0]) < 0;
+			objects &= p.Length == 1 && !p[0].IsValueType && p[0] != IlAsm.ObjType() && Array.FindIndex(seen, s => s != null && (s.IsAssignableFrom(p[0]) || p[0].IsAssignableFrom(s))) < 0;
 			seen[i] = p.Length == 1 ? p[0] : null;
 		}
 		if (span == 0)
@@ -143,7 +143,10 @@ unsafe class DataConstructor : Constructor {
 			base.EndArg(emit, i, ty, nargs);
 			return;
 		}
-		if (ty.IsValueType)
+		// A void argument pushes nothing, so its field holds null.
+		if (ty == IlAsm.VoidType())
+			emit.emit_instr(OpCodes.Ldnull);
+		else if (ty.IsValueType)
 			emit.emit_instr(OpCodes.Box, ty);
 		emit.emit_instr(OpCodes.Stelem_Ref);
 	}

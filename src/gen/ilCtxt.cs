@@ -45,11 +45,20 @@ unsafe class BoxConstructor : Constructor {
 		return p;
 	}
 	/// <summary>
-	/// The box adds no layer, so its single field is the scrutinee location itself.
+	/// The box adds no layer: the scrutinee on the stack (loc is the emitter) is consumed as the
+	/// single field, cast to its type into a local that the bound variable names; with no
+	/// variables it is dropped.
 	/// </summary>
 	public override MetaObj[] Deconstruct(MetaObj loc, aa vs) { 
-		MetaObj[] v = new MetaObj [1];
-		v[0] = loc;
+		IlEmit emit = (IlEmit)loc;
+		MetaObj[] v = new MetaObj [Module1.VectorSize(&vs)];
+		if (v.Length == 0) {
+			emit.emit_instr(OpCodes.Pop);
+			return v;
+		}
+		emit.emit_instr(OpCodes.Castclass, m_box);
+		v[0] = MetaObj.NewMetaObj((void*)(uint)((int*)vs.m_begin)[0], emit.DefineLocal(m_box));
+		v[0].StVal(emit);
 		return v;
 	}
 }
