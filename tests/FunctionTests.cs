@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using gen;
 using Mpl.Run;
 using Xunit;
@@ -188,5 +189,49 @@ public unsafe class FunctionTests {
                     Call(p, j, Nodes.Fn(I, S), true, Prim(p, 0, III, Call(p, ev, II, false, Int(p, 8)), Call(p, loop, III, false, Int(p, 100000), Int(p, 0)))))));
         });
         Assert.Equal("200001", r);
+    }
+
+    // A constructor with fields (record, data, object, tagged) pushed and applied later, or applied to all but its
+    // last field and then to that, builds what its direct application builds; iadd 40 and dadd 1.5 applied later to 2
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void ConstructorsAndPrimitivesAsFunctionValues(bool lightweight) {
+        z O = Nodes.Type("System.Object");
+        foreach (z[][] fs in new[] { new[] { new[] { I, I } }, new[] { new[] { I, I, I }, new z[0] }, new[] { new[] { S }, new[] { N } }, new[] { new[] { I, I, I }, new[] { I }, new z[0] } }) {
+            void*** dt = Nodes.DataType(fs.Select((t, i) => (IntPtr)Nodes.Con(i, t)).ToArray());
+            z[] f = fs[0];
+            int n = f.Length;
+            z fn = Nodes.Fn(f.Concat(new[] { O }).ToArray());
+            object Build(int form) => Nodes.Run(lightweight, p => {
+                Action[] args = { n == 1 ? () => Module1.Push(p, Nodes.Type("x")) : Int(p, 1), Int(p, 2), Int(p, 3) };
+                Module1.GetDataRep(p, dt);
+                if (form == 2) {
+                    Module1.BeginApp(p, Nodes.Fn(f[0], O), 1, false, null);
+                    Module1.BeginApp(p, Nodes.DataCon(dt, 0), fn, n - 1, false, null);
+                    Args(p, f[0], args.Take(n - 1).ToArray());
+                } else if (form == 1) {
+                    Module1.BeginApp(p, fn, n, false, null);
+                    Module1.Push(p, Nodes.DataCon(dt, 0));
+                } else
+                    Module1.BeginApp(p, Nodes.DataCon(dt, 0), fn, n, false, null);
+                if (form > 0)
+                    Module1.BeginArgs(p);
+                Args(p, f[0], args.Skip(form / 2 * (n - 1)).Take(form == 2 ? 1 : n).ToArray());
+            });
+            object Show(object o) => o is Data d ? d.Tag + ":" + string.Join(",", d.Fields) : o;
+            Assert.Equal(Show(Build(0)), Show(Build(1)));
+            Assert.Equal(Show(Build(0)), Show(Build(2)));
+        }
+        foreach (bool i in new[] { true, false }) {
+            z t = i ? I : D;
+            Assert.Equal(i ? 42 : (object)3.5, Nodes.Run(lightweight, p => {
+                Module1.BeginApp(p, Nodes.Fn(t, O), 1, false, null);
+                Module1.BeginApp(p, i ? 0 : 4, Nodes.Fn(t, t, t), 1, false, null);
+                Args(p, t, i ? Int(p, 40) : () => Module1.Push(p, 1.5));
+                Module1.BeginArgs(p);
+                Args(p, t, i ? Int(p, 2) : () => Module1.Push(p, 2.0));
+            }));
+        }
     }
 }

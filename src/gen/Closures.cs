@@ -390,7 +390,26 @@ unsafe partial class TopLevelVar {
 unsafe abstract class Constructor : Callable {
 	public Constructor(IlAsm il) : base(il, "constructor") { }
 
-	public override MethodInfo GetMethod(bool may_emit) { IlAsm.Raise("a constructor has no method"); return null; }
+	/// <summary>
+	/// A constructor used as a function value gets a method of the module closure that takes its
+	/// parameters and builds the value with its own argument and call code.
+	/// </summary>
+	public override MethodInfo GetMethod(bool may_emit) {
+		if (m_method != null)
+			return m_method;
+		Type[] p = MplParameterTypes();
+		MethodFunction m = Clo().DefineMethodFunction(IlAsm.NewName(Name()), ReturnType(), p);
+		LdFuncArg(m, ReturnType(), p);
+		for (int i = 0, k = MethodParameterTypes().Length - p.Length; i < p.Length; i++) {
+			BegArg(m, i, p.Length);
+			m.Ldarg(k + i);
+			EndArg(m, i, p[i], p.Length);
+		}
+		CallFunc(m, p.Length, false, null, ReturnType(), p);
+		m.EmitReturn();
+		m_method = m.GetMethod(true);
+		return m_method;
+	}
 
 	/// <summary>
 	/// A nullary constructor binds nothing.

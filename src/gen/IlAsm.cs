@@ -266,14 +266,14 @@ unsafe class IlAsm {
 
 	/// <summary>
 	/// A primitive of the runtime's table: late bound when it names a foreign member, inline code
-	/// when it has opcodes or a code object, else a call of its method.
+	/// when it has opcodes or a code object and gets all its arguments, else a call of its method.
 	/// </summary>
 	public void beg_app(int op, z ty, int n, bool tail, Tag* einfo) {
 		Primitive p = Primitive.Table[op];
 		MetaObj f;
 		if (p.m_foreign != null)
 			f = new LateBoundMethod(p);
-		else if (p.m_opcodes != null || p.m_code != null)
+		else if ((p.m_opcodes != null || p.m_code != null) && n == p.m_method.GetParameters().Length)
 			f = new IlOpCode(p);
 		else
 			f = new IlMethod(p);
