@@ -56,6 +56,17 @@ public unsafe class AsmTests {
     [InlineData(true)]
     [InlineData(false)]
     public void ModuleVariablesAndLiterals(bool lightweight) {
+        // a void module variable (a void method's result) gets no element, as it gets no field in type mode
+        z voidT = Nodes.Type("System.Void");
+        Assert.Equal("after", Nodes.Run(lightweight, p => {
+            Module1.BeginApp(p, Nodes.Type("System.Threading.Thread.Sleep(System.Int32)"), Nodes.Fn(intT, voidT), 1, false, null);
+            Module1.Push(p, 0);
+            Module1.PopContext(p);
+            Module1.BeginLet(p, Nodes.Var("u", voidT));
+            Module1.Push(p, Nodes.Type("after"));
+            Module1.EndLet(p);
+        }));
+
         void* x = Nodes.Var("x", intT, true), c = Nodes.Var("c", numT, true);
         object r = Nodes.Run(lightweight, p => {
             Module1.PushUnsigned(p, 40u);

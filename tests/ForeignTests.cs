@@ -85,12 +85,15 @@ public unsafe class ForeignTests {
         Assert.NotSame(a, ResolvedForeignId.ResolveForeignId(n));
     }
 
-    [Fact]
-    public void UnknownNameRaises() {
-        var e = Assert.Throws<InvalidOperationException>(() => Nodes.Run(true, p => Link(p, Nodes.Type("System.Math.No"))));
+    [Theory] [InlineData(true)] [InlineData(false)]
+    public void UnknownNameRaises(bool lw) {
+        var e = Assert.Throws<InvalidOperationException>(() => Nodes.Run(lw, p => Link(p, Nodes.Type("System.Math.No"))));
         Assert.Equal("unknown foreign name System.Math.No", e.Message);
-        e = Assert.Throws<InvalidOperationException>(() => Nodes.Run(true, p => App(p, "No.Such(System.Int32)", Nodes.Fn(intT, intT), 1)));
+        e = Assert.Throws<InvalidOperationException>(() => Nodes.Run(lw, p => App(p, "No.Such(System.Int32)", Nodes.Fn(intT, intT), 1)));
         Assert.Equal("unknown foreign name No.Such(System.Int32)", e.Message);
+        // a signature naming an unknown type
+        e = Assert.Throws<InvalidOperationException>(() => Nodes.Run(lw, p => Link(p, Nodes.Type("System.Math.Max(System.Nope, System.Int32)"))));
+        Assert.Equal("unknown foreign name System.Math.Max(System.Nope, System.Int32)", e.Message);
     }
 
     [Fact]

@@ -49,6 +49,10 @@ public unsafe class TryTests {
 	public void ThrownMessageReachesHandler(bool lightweight) {
 		Assert.Equal("boom", Nodes.Run(lightweight, p => Try(p, () => Module1.Throw(p, Nodes.Str("boom")), () => Message(p))));
 		Assert.Equal("boom", Assert.Throws<RuntimeError>(() => Nodes.Run(lightweight, p => Module1.Throw(p, Nodes.Str("boom")))).Message);
+		// body and handler both throw: the block still ends; nested in another try's body, the outer handler runs
+		Program both = p => Try(p, () => Module1.Throw(p, Nodes.Str("first")), () => Module1.Throw(p, Nodes.Str("second")));
+		Assert.Equal("second", Assert.Throws<RuntimeError>(() => Nodes.Run(lightweight, both)).Message);
+		Assert.Equal("second", Nodes.Run(lightweight, p => Try(p, () => both(p), () => Message(p))));
 	}
 
 	// (try (case n < 1 of true -> a | false -> b) catch e -> h) + "!"

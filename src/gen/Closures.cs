@@ -25,7 +25,13 @@ unsafe class ModuleRecordClo : Closure {
 
 	public override void LdVal(IlEmit emit) { emit.Ldarg(0); }
 
-	public override MetaObj DefineVariable(void* v) { return new TopLevelElementVar(v, this, m_count++, IlAsm.GetValueType(v)); }
+	/// <summary>
+	/// A void variable gets no element, as it gets no field in type mode.
+	/// </summary>
+	public override MetaObj DefineVariable(void* v) {
+		Type ty = IlAsm.GetValueType(v);
+		return ty == IlAsm.VoidType() ? new TopLevelVar(v, null) : new TopLevelElementVar(v, this, m_count++, ty);
+	}
 
 	public override MetaObj DefineVariable(string nm, Type ty) { return new TopLevelElementVar(nm, this, m_count++, ty); }
 

@@ -335,6 +335,7 @@ using Mpl.Run;
 	    IlEmit emit = bcasm.Emitter();
 	    bool reachable = emit.Reachable();
 	    bcasm.Emitter().SetProtected(m_protected);
+	    // The exception block is always ended.
 	    // The result slot is stored and reloaded only when some path reaches the end of the block,
 	    // by return, by falling through from a catch or by falling off the try body; otherwise
 	    // nothing after the block can run.
@@ -350,8 +351,9 @@ using Mpl.Run;
 		}
 		emit.emit_end_exception_block();
 		m_BlockValue.LdVal(emit);
-		// Code placed right after the block belongs to the return path. A fall-through that used
-		// the second label resumes here and reloads the value.
+		// When a return took the first label, code placed right after the block belongs to the
+		// return path, and a fall-through that used the second label resumes after it and reloads
+		// the value; when the fall-through took it, that code is the fall-through's.
 		if (m_ret == 2) {
 		    // The body fell through to the block's end first, so the return path is out of line.
 		    Label k = emit.emit_label_ref(OpCodes.Br);
@@ -367,6 +369,8 @@ using Mpl.Run;
 			m_BlockValue.LdVal(emit);
 		    }
 		}
+	    } else {
+		emit.emit_end_exception_block();
 	    }
 	}
 

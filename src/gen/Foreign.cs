@@ -8,7 +8,7 @@ namespace gen {
 		/// Resolves "Namespace.Type.Member" by reflection: a public static field, or a method (an
 		/// instance method takes its receiver first). A type name alone is its constructor. A
 		/// signature in parentheses, "(System.Int32, System.String[])", chooses among overloads.
-		/// Returns null for an unknown name.
+		/// Returns null for an unknown name, also when its signature names an unknown type.
 		/// </summary>
 		private static gen.ResolvedForeignId LookupImportedNameByReflection(string QualifiedName)
 		{
@@ -18,6 +18,8 @@ namespace gen {
 			if (paren >= 0)
 			{
 				sig = ParseSignature(name, paren + 1);
+				if (System.Array.IndexOf(sig, null) >= 0)
+					return null;
 				name = name.Substring(0, paren).Trim();
 			}
 			System.Type type = FindType(name);
