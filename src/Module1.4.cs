@@ -29,6 +29,13 @@ partial class Module1 {
         }
     }
 
+    // Mono runs a module initializer only in the first domain that uses the assembly: any other domain starts
+    // the module here, on its first use of Module1 (where the initializer ran or is running, this does nothing).
+    static Module1()
+    {
+        System.Runtime.CompilerServices.RuntimeHelpers.RunModuleConstructor(GetThisModuleHandle());
+    }
+
     internal static unsafe void fo(g.LanguageSupport* languageSupport)
     {
         isDefaultDomain = System.AppDomain.CurrentDomain.IsDefaultAppDomain();

@@ -10,6 +10,14 @@ public unsafe class ModuleTests
     static void A() => log += "a";
     static void B() => log += "b";
     static void Fail() => throw new InvalidOperationException("cleanup");
+    static void C() => Environment.SetEnvironmentVariable("ModuleTests", Environment.GetEnvironmentVariable("ModuleTests") + "c");
+
+    static void InSecondDomain()
+    {
+        Assert.Equal(1, Module1.moduleLoaded);
+        Assert.False(Module1.isDefaultDomain);
+        Assert.Equal(0, Module1._atexit_m_appdomain(&C));
+    }
 
     [Fact]
     public void StartLoadsTheModuleAndUnloadRunsTheExitListOnce()
@@ -76,5 +84,15 @@ public unsafe class ModuleTests
         Assert.Equal(1, Module1.moduleLoaded);
         Assert.Equal(1, Module1.cb);
         Assert.True(Module1.gd());
+
+        // A second domain starts the module too; its unload runs the exit function registered there once
+        // and leaves this domain's state alone.
+        AppDomain domain = AppDomain.CreateDomain("second", null, AppDomain.CurrentDomain.SetupInformation);
+        domain.DoCallBack(InSecondDomain);
+        AppDomain.Unload(domain);
+        Assert.Equal("c", Environment.GetEnvironmentVariable("ModuleTests"));
+        Assert.Equal(1, Module1.moduleLoaded);
+        Assert.Equal(0, Module1.exitCallbackRan);
+        Assert.Equal(1, Module1.cb);
     }
 }

@@ -98,5 +98,11 @@ public unsafe class RegionTests {
 			(p, f) => F(p, f, 4, () => Module1.Push(p, 0))));
 		Assert.Equal(4, e.Tag);
 		Assert.Equal("undefined value", e.Message);
+		// an exported string is stored, an exported null raises
+		void* v = Nodes.Var("v", S, true);
+		object Export(Code value) => Nodes.Run(false, p => { value(p, null); Module1.BeginLet(p, v); Module1.Push(p, v); Module1.EndLet(p); }, true);
+		Assert.Equal("a", Export((p, f) => Module1.Push(p, Nodes.Type("a"))));
+		e = Assert.Throws<RuntimeError>(() => Export((p, f) => Call(p, Nodes.Type("System.Environment.GetEnvironmentVariable"), Nodes.Fn(S, S), false, 0, () => Module1.Push(p, Nodes.Type("RegionTestsUnset")))));
+		Assert.Equal("undefined value", e.Message);
 	}
 }

@@ -121,15 +121,15 @@ unsafe class MetaObj {
 
 	/// <summary>
 	/// In the region format a value that leaves a function or is exported must be defined: a null
-	/// reference raises. Called on the emitter of the code that produces the value, whose return
-	/// type is the value's type; only a typed reference is checked, since a value of type object
-	/// may be null as a nullary constructor (DataTypes) and the update code's return type (object)
-	/// says nothing of a value it stores. Unreachable code gets no check: its label would make
-	/// what follows reachable.
+	/// reference raises. A function's value has the type its emitter returns, an exported value
+	/// the type of the variable that stores it; only a typed reference is checked, since a value
+	/// of type object may be null as a nullary constructor (DataTypes). Unreachable code gets no
+	/// check: its label would make what follows reachable.
 	/// </summary>
-	public void emit_value_assertion() {
+	public void emit_value_assertion() { emit_value_assertion(((IlEmit)this).ReturnType()); }
+
+	public void emit_value_assertion(Type ty) {
 		IlEmit emit = (IlEmit)this;
-		Type ty = emit.ReturnType();
 		if (!emit.IlAssembler().CompilationFlags(1) || !emit.Reachable() || ty.IsValueType || ty == IlAsm.ObjType())
 			return;
 		Label ok = emit.new_label();

@@ -31,7 +31,7 @@ unsafe partial class TopLevelVar : StaticField {
 		if (m_field != null) {
 			// Exported top-level values get a value assertion before they are stored.
 			if (m_var != null && IlAsm.Exported(m_var))
-				emit.emit_value_assertion();
+				emit.emit_value_assertion(m_field.FieldType);
 			emit.Stsfld(m_field);
 		}
 	}
