@@ -118,6 +118,13 @@ public unsafe class FunctionTests {
                 Module1.EndExceptionBlock(p);
             }));
         Assert.Equal(new NumVal(9, 0.5), r);
+        // a known function and a primitive applied by a front end that calls BeginArgs for them too: add (iadd 40 1) 1
+        Assert.Equal("42", Nodes.Run(lightweight, p =>
+            Fix(p, false, Vec(P(add)), Vec(), new[] { Vec(P(n), P(m)) }, new[] { Prim(p, 0, III, Var(p, n), Var(p, m)) }, () => Str(p, () => {
+                Module1.BeginApp(p, add, III, 2, false, null);
+                Module1.BeginArgs(p);
+                Args(p, I, () => { Module1.BeginApp(p, 0, III, 2, false, null); Module1.BeginArgs(p); Args(p, I, Int(p, 40), Int(p, 1)); }, Int(p, 1));
+            }))));
     }
 
     // fix add5 a b c d e = a+b+c+d+e; k a = add5 a

@@ -20,7 +20,7 @@ unsafe class VoidConstructor : Constructor {
 }
 
 /// <summary>
-/// Constructor with one field, represented by that field's own value. Primitive values are boxed to
+/// Constructor with one field, represented by that field's own value. Value types are boxed to
 /// object, and any other type is passed through as is.
 /// </summary>
 unsafe class BoxConstructor : Constructor {
@@ -31,8 +31,8 @@ unsafe class BoxConstructor : Constructor {
 		m_box = p[0];
 	}
 	public override void CallFunc(IlEmit emit, int nargs, bool tail, Hex.Tag* einfo, Type return_type, Type[] parameters) {
-		// Only primitive representation types need a box to match the object return type.
-		if (m_box.IsPrimitive)
+		// Only value representation types need a box to match the object return type.
+		if (m_box.IsValueType)
 			emit.emit_instr(OpCodes.Box, m_box);
 	}
 	public override int Arity() { return 1; }
@@ -46,7 +46,7 @@ unsafe class BoxConstructor : Constructor {
 	}
 	/// <summary>
 	/// The box adds no layer: the scrutinee on the stack (loc is the emitter) is consumed as the
-	/// single field, cast to its type into a local that the bound variable names; with no
+	/// single field, cast or unboxed to its type into a local that the bound variable names; with no
 	/// variables it is dropped.
 	/// </summary>
 	public override MetaObj[] Deconstruct(MetaObj loc, aa vs) { 
@@ -56,7 +56,7 @@ unsafe class BoxConstructor : Constructor {
 			emit.emit_instr(OpCodes.Pop);
 			return v;
 		}
-		emit.emit_instr(OpCodes.Castclass, m_box);
+		emit.emit_instr(OpCodes.Unbox_Any, m_box);
 		v[0] = MetaObj.NewMetaObj((void*)(uint)((int*)vs.m_begin)[0], emit.DefineLocal(m_box));
 		v[0].StVal(emit);
 		return v;
@@ -214,7 +214,9 @@ unsafe class CtxtApp : Ctxt {
 	}
 	public override void BegArgs(IlAsm bcasm) {
 		// Moves the function value from the stack into a local, so it can be reloaded in the
-		// position the call sequence needs.
+		// position the call sequence needs; a known function was loaded by BegCtxt already.
+		if (m_func != null)
+			return;
 		m_func = MetaObj.NewMetaObj("func",bcasm.Emitter().DefineLocal(IlAsm.ObjType()));
 		m_func.StVal(bcasm.Emitter());
 		m_func.LdFuncArg(bcasm.Emitter(), m_ret, m_params);

@@ -53,9 +53,15 @@ unsafe class FieldVar : MetaObj {
 			emit.Ldfld(m_field);
 		}
 	}
+	/// <summary>
+	/// The value on the stack is parked in a local, since the record must be pushed below it.
+	/// </summary>
 	public override void StVal(IlEmit emit) {
 		if (m_field != null) {
+			MetaObj val = MetaObj.NewMetaObj("val", emit.DefineLocal(m_field.FieldType));
+			val.StVal(emit);
 			m_record.LdVal(emit);
+			val.LdVal(emit);
 			emit.Stfld(m_field);
 		}
 	}
