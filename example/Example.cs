@@ -5,8 +5,8 @@ using gen;
 
 unsafe static class Example {
     static void Main() {
-        z intT = Nodes.Type("System.Int32");
-        z strT = Nodes.Type("System.String");
+        Term intT = Nodes.Type("System.Int32");
+        Term strT = Nodes.Type("System.String");
         void* fact = Nodes.Var("fact", Nodes.Fn(intT, intT));
         void* n = Nodes.Var("n", intT);
         void*** boolean = Nodes.DataType((IntPtr)Nodes.Con(0), (IntPtr)Nodes.Con(1));

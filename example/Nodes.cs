@@ -17,17 +17,17 @@ unsafe static class Nodes {
     static AstInfo* NewInfo() {
         AstInfo* info = (AstInfo*)Marshal.AllocHGlobal(sizeof(AstInfo));
         info->VarName = (delegate*<void*, sbyte*>)&VarName;
-        info->VarType = (delegate*<void*, z>)&VarType;
+        info->VarType = (delegate*<void*, Term>)&VarType;
         info->VarExported = (delegate*<void*, bool>)&VarExported;
         info->ConTag = (delegate*<void**, int>)&ConTag;
         info->ConArity = (delegate*<void**, int>)&ConArity;
-        info->ConField = (delegate*<void**, int, z>)&ConField;
+        info->ConField = (delegate*<void**, int, Term>)&ConField;
         info->DataSize = (delegate*<void***, int>)&DataSize;
         info->DataCon = (delegate*<void***, int, void**>)&DataCon;
-        info->TermKind = (delegate*<z, int>)&TermKind;
-        info->TermSize = (delegate*<z, int>)&TermSize;
-        info->TermPart = (delegate*<z, int, z>)&TermPart;
-        info->TermText = (delegate*<z, sbyte*>)&TermText;
+        info->TermKind = (delegate*<Term, int>)&TermKind;
+        info->TermSize = (delegate*<Term, int>)&TermSize;
+        info->TermPart = (delegate*<Term, int, Term>)&TermPart;
+        info->TermText = (delegate*<Term, sbyte*>)&TermText;
         return info;
     }
 
@@ -48,30 +48,30 @@ unsafe static class Nodes {
         return p;
     }
 
-    static int* Array(z[] items) {
+    static int* Array(Term[] items) {
         int[] w = new int[items.Length];
         for (int i = 0; i < w.Length; i++)
             w[i] = Ptr(items[i].m_node);
         return Words(w);
     }
 
-    static z Term(int kind, string text, z[] parts) {
-        z t;
+    static Term Term(int kind, string text, Term[] parts) {
+        Term t;
         t.m_node = Words(kind, text == null ? 0 : Ptr(Str(text)), parts.Length, Ptr(Array(parts)));
         return t;
     }
 
     /// <summary>A CLR type (or foreign name) by its full name.</summary>
-    public static z Type(string name) { return Term(IlAsm.TermName, name, new z[0]); }
+    public static Term Type(string name) { return Term(IlAsm.TermName, name, new Term[0]); }
 
     /// <summary>A function type: the parameter types, then the result type.</summary>
-    public static z Fn(params z[] parts) { return Term(IlAsm.TermFunction, null, parts); }
+    public static Term Fn(params Term[] parts) { return Term(IlAsm.TermFunction, null, parts); }
 
-    public static z Data(void*** dp) { z t; t.m_node = dp; return t; }
+    public static Term Data(void*** dp) { Term t; t.m_node = dp; return t; }
 
-    public static void* Var(string name, z type, bool exported = false) { return Words(Ptr(Str(name)), Ptr(type.m_node), exported ? 1 : 0); }
+    public static void* Var(string name, Term type, bool exported = false) { return Words(Ptr(Str(name)), Ptr(type.m_node), exported ? 1 : 0); }
 
-    public static void** Con(int tag, params z[] fields) { return (void**)Words(tag, fields.Length, Ptr(Array(fields))); }
+    public static void** Con(int tag, params Term[] fields) { return (void**)Words(tag, fields.Length, Ptr(Array(fields))); }
 
     public static void*** DataType(params IntPtr[] cons) {
         int[] w = new int[cons.Length];
@@ -81,12 +81,12 @@ unsafe static class Nodes {
     }
 
     /// <summary>A vector of 4-byte elements, as Module1.VectorSize reads it.</summary>
-    public static aa Vec(params IntPtr[] items) {
+    public static Vector Vec(params IntPtr[] items) {
         int[] w = new int[items.Length];
         for (int i = 0; i < w.Length; i++)
             w[i] = (int)(long)items[i];
         int* p = Words(w);
-        aa v;
+        Vector v;
         v.m_begin = Ptr(p);
         v.m_end = Ptr(p + w.Length);
         return v;
@@ -95,17 +95,17 @@ unsafe static class Nodes {
     public static Hex.Tag* Tag(int id) { return (Hex.Tag*)Words(id); }
 
     static sbyte* VarName(void* v) { return (sbyte*)At(((int*)v)[0]); }
-    static z VarType(void* v) { z t; t.m_node = At(((int*)v)[1]); return t; }
+    static Term VarType(void* v) { Term t; t.m_node = At(((int*)v)[1]); return t; }
     static bool VarExported(void* v) { return ((int*)v)[2] != 0; }
     static int ConTag(void** c) { return ((int*)c)[0]; }
     static int ConArity(void** c) { return ((int*)c)[1]; }
-    static z ConField(void** c, int i) { z t; t.m_node = At(At(((int*)c)[2])[i]); return t; }
+    static Term ConField(void** c, int i) { Term t; t.m_node = At(At(((int*)c)[2])[i]); return t; }
     static int DataSize(void*** d) { return ((int*)d)[1]; }
     public static void** DataCon(void*** d, int i) { return (void**)At(At(((int*)d)[2])[i]); }
-    static int TermKind(z t) { return ((int*)t.m_node)[0]; }
-    static sbyte* TermText(z t) { return (sbyte*)At(((int*)t.m_node)[1]); }
-    static int TermSize(z t) { return ((int*)t.m_node)[2]; }
-    static z TermPart(z t, int i) { z p; p.m_node = At(At(((int*)t.m_node)[3])[i]); return p; }
+    static int TermKind(Term t) { return ((int*)t.m_node)[0]; }
+    static sbyte* TermText(Term t) { return (sbyte*)At(((int*)t.m_node)[1]); }
+    static int TermSize(Term t) { return ((int*)t.m_node)[2]; }
+    static Term TermPart(Term t, int i) { Term p; p.m_node = At(At(((int*)t.m_node)[3])[i]); return p; }
 
     /// <summary>
     /// Compiles the program into a module, in lightweight mode (DynamicMethods, the result through
@@ -114,13 +114,13 @@ unsafe static class Nodes {
     /// </summary>
     public static object Run(bool lightweight, Program program, bool region = false) {
         if (lightweight) {
-            bb* root = (bb*)Module1.@new(4);
+            RootSlot* root = (RootSlot*)Module1.@new(4);
             Asm* asm = Module1.CreateAsm(root, Info, true, region);
             program((AsmProxy*)asm);
             Module1.Return((AsmProxy*)asm);
             Module1.Finish((AsmProxy*)asm);
             Module1.DestroyAsm(asm);
-            Func<object> update = (Func<object>)((GCHandle)Module1.HandleFromRoot((g.q*)root)).Target;
+            Func<object> update = (Func<object>)((GCHandle)Module1.HandleFromRoot((g.RootSlot*)root)).Target;
             Module1.FreeRootHandle(root);
             Module1.delete(root);
             return update();

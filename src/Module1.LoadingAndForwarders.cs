@@ -30,7 +30,7 @@ partial class Module1 {
     internal static uint __exit_list_size_app_domain;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static g.q defaultDomainHandle;
+    internal static g.RootSlot defaultDomainHandle;
 
     internal static void ResetModuleLoaded()
     {
@@ -96,7 +96,7 @@ partial class Module1 {
     {
         // Sets the failure message before calling ez, so a throw from ez is reported with this
         // text.
-        SetMessage((j*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         ez();
     }
 
@@ -105,7 +105,7 @@ partial class Module1 {
     {
         // Sets the message first so that a failed unload-event registration is reported with its
         // own text.
-        SetMessage((j*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
+        SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
         io(new System.EventHandler(DomainUnload));
     }
 
@@ -189,7 +189,7 @@ partial class Module1 {
         {
             // This message is the default; steps inside fo may replace it before the catch reads
             // it back.
-            SetMessage((j*)languageSupport, "The C++ module failed to load.\n");
+            SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load.\n");
             System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
             // The increment sits in a finally of a constrained region, so a thread abort cannot
             // fall between the increment and setting localFlag.
@@ -212,7 +212,7 @@ partial class Module1 {
                 Cleanup(languageSupport, exception);
             }
             // Reports whatever message was set last, which names the stage that failed.
-            ii(GetMessage((j*)languageSupport), exception);
+            ii(GetMessage((HandleSlot*)languageSupport), exception);
         }
         catch
         {
@@ -220,7 +220,7 @@ partial class Module1 {
             {
                 Cleanup(languageSupport, null);
             }
-            ii(GetMessage((j*)languageSupport), null);
+            ii(GetMessage((HandleSlot*)languageSupport), null);
         }
     }
 
@@ -228,13 +228,13 @@ partial class Module1 {
     {
         // The language-support object starts with a handle slot; it reuses the message handle
         // helpers.
-        AllocateHandle((j*)languageSupport);
+        AllocateHandle((HandleSlot*)languageSupport);
         return languageSupport;
     }
 
     internal static unsafe void DestroyLanguageSupport(g.LanguageSupport* languageSupport)
     {
-        FreeHandle((j*)languageSupport);
+        FreeHandle((HandleSlot*)languageSupport);
     }
 
     internal static unsafe void RegisterAtExit()
@@ -291,7 +291,7 @@ partial class Module1 {
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe System.ValueType HandleFromRoot(g.q* root)
+    internal static unsafe System.ValueType HandleFromRoot(g.RootSlot* root)
     {
         // A zero token means no handle, and the result is null rather than a boxed handle.
         uint token = (uint)(*(int*)root);
@@ -320,7 +320,7 @@ partial class Module1 {
         return (delegate*<void*>)ptr.ToPointer();
     }
 
-    internal static unsafe uint VectorSize(aa* vector)
+    internal static unsafe uint VectorSize(Vector* vector)
     {
         int* fields = (int*)vector;
         // Takes the element count from the end and begin pointers, assuming 4-byte elements: begin
@@ -328,7 +328,7 @@ partial class Module1 {
         return (uint)((fields[1] - fields[0]) >> 2);
     }
 
-    internal static unsafe ar* InitRange(ar* range, uint sz, void** pb)
+    internal static unsafe Range* InitRange(Range* range, uint sz, void** pb)
     {
         int* fields = (int*)range;
         fields[0] = (int)pb;
@@ -348,7 +348,7 @@ partial class Module1 {
         eo = *(int*)((nint)proxy + 12);
     }
 
-    internal static unsafe void BeginFix(gen.AsmProxy* proxy, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool is_continuation, aa functions, aa free)
+    internal static unsafe void BeginFix(gen.AsmProxy* proxy, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool is_continuation, Vector functions, Vector free)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -362,14 +362,14 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).end_fix();
     }
 
-    internal static unsafe void DefineFunction(gen.AsmProxy* proxy, int i, aa parameters, Hex.Tag* einfo)
+    internal static unsafe void DefineFunction(gen.AsmProxy* proxy, int i, Vector parameters, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).def_function(i, parameters, einfo);
     }
 
-    internal static unsafe void BeginFunction(gen.AsmProxy* proxy, aa parameters, Hex.Tag* einfo)
+    internal static unsafe void BeginFunction(gen.AsmProxy* proxy, Vector parameters, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -411,35 +411,35 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).end_let();
     }
 
-    internal static unsafe void BeginApp(gen.AsmProxy* proxy, z f, z ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
+    internal static unsafe void BeginApp(gen.AsmProxy* proxy, Term f, Term ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).beg_app(f, ty, n, tail_call, einfo);
     }
 
-    internal static unsafe void BeginApp(gen.AsmProxy* proxy, void* f, z ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
+    internal static unsafe void BeginApp(gen.AsmProxy* proxy, void* f, Term ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).beg_app(f, ty, n, tail_call, einfo);
     }
 
-    internal static unsafe void BeginApp(gen.AsmProxy* proxy, int op, z ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
+    internal static unsafe void BeginApp(gen.AsmProxy* proxy, int op, Term ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).beg_app(op, ty, n, tail_call, einfo);
     }
 
-    internal static unsafe void BeginApp(gen.AsmProxy* proxy, void** op, z ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
+    internal static unsafe void BeginApp(gen.AsmProxy* proxy, void** op, Term ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).beg_app(op, ty, n, tail_call, einfo);
     }
 
-    internal static unsafe void BeginApp(gen.AsmProxy* proxy, z ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
+    internal static unsafe void BeginApp(gen.AsmProxy* proxy, Term ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -453,14 +453,14 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).beg_args();
     }
 
-    internal static unsafe void BeginArg(gen.AsmProxy* proxy, z ty)
+    internal static unsafe void BeginArg(gen.AsmProxy* proxy, Term ty)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).beg_arg(ty);
     }
 
-    internal static unsafe void EndArg(gen.AsmProxy* proxy, z ty)
+    internal static unsafe void EndArg(gen.AsmProxy* proxy, Term ty)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -530,7 +530,7 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).Push(x);
     }
 
-    internal static unsafe void Push(gen.AsmProxy* proxy, z cs)
+    internal static unsafe void Push(gen.AsmProxy* proxy, Term cs)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -551,7 +551,7 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).Push(variable);
     }
 
-    internal static unsafe void Link(gen.AsmProxy* proxy, z QualName)
+    internal static unsafe void Link(gen.AsmProxy* proxy, Term QualName)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -587,7 +587,7 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).PopCtxt();
     }
 
-    internal static unsafe void BeginAlt(gen.AsmProxy* proxy, void** cp, aa vs)
+    internal static unsafe void BeginAlt(gen.AsmProxy* proxy, void** cp, Vector vs)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -630,7 +630,7 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).beg_default();
     }
 
-    internal static unsafe void BeginExceptionBlock(gen.AsmProxy* proxy, z ty)
+    internal static unsafe void BeginExceptionBlock(gen.AsmProxy* proxy, Term ty)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -738,7 +738,7 @@ partial class Module1 {
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe void FreeRootHandle(bb* root)
+    internal static unsafe void FreeRootHandle(RootSlot* root)
     {
         System.IntPtr value = new System.IntPtr(*(int*)root);
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;

@@ -96,7 +96,7 @@ partial class Module1 {
     [System.Runtime.InteropServices.DllImport("native",EntryPoint="ir",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe Hex.Error* ir(Hex.Error* p0,z p1);
+    public static extern unsafe Hex.Error* ir(Hex.Error* p0,Term p1);
 
 
     /// <summary>

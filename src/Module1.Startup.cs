@@ -42,18 +42,18 @@ partial class Module1 {
         vtablesState = g.Progress.State.Started;
         InitializeDefaultDomain(languageSupport);
         vtablesState = g.Progress.State.Finished;
-        SetMessage((j*)languageSupport, "The C++ module failed to load during native initialization.\n");
+        SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load during native initialization.\n");
         nativeState = g.Progress.State.Started;
         if (!EnsureInitialized())
         {
-            ii(GetMessage((j*)languageSupport));
+            ii(GetMessage((HandleSlot*)languageSupport));
         }
         nativeState = g.Progress.State.Finished;
-        SetMessage((j*)languageSupport, "The C++ module failed to load during process initialization.\n");
+        SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load during process initialization.\n");
         perProcessState = g.Progress.State.Started;
         _initatexit_m();
         perProcessState = g.Progress.State.Finished;
-        SetMessage((j*)languageSupport, "The C++ module failed to load during appdomain initialization.\n");
+        SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load during appdomain initialization.\n");
         perAppDomainState = g.Progress.State.Started;
         _initatexit_app_domain();
         RegisterAtExit();

@@ -1,29 +1,29 @@
 // Value types of the module's native half, as the code reads them through pointers or by value.
 
 /// <summary>A term of the caller's program (a type or a name), passed by value.</summary>
-unsafe struct z {
+unsafe struct Term {
     public void* m_node;
 }
 
 /// <summary>A vector of 4-byte elements: begin and end words.</summary>
-struct aa {
+struct Vector {
     public int m_begin;
     public int m_end;
 }
 
 /// <summary>A range: begin and end words (see Module1.InitRange).</summary>
-struct ar {
+struct Range {
     public int m_begin;
     public int m_end;
 }
 
 /// <summary>A root slot: its first int is a GC handle.</summary>
-struct bb {
+struct RootSlot {
     public int m_handle;
 }
 
 /// <summary>A handle slot: its first int is a GC handle (Module1.AllocateHandle).</summary>
-struct j {
+struct HandleSlot {
     public int m_handle;
 }
 
@@ -58,11 +58,11 @@ namespace g {
 
     /// <summary>Starts with the handle slot of the load-failure message.</summary>
     struct LanguageSupport {
-        public j m_message;
+        public HandleSlot m_message;
     }
 
     /// <summary>A root slot: its first int is a GC handle.</summary>
-    struct q {
+    struct RootSlot {
         public int m_handle;
     }
 

@@ -8,7 +8,7 @@ using Xunit;
 
 /// <summary>Jobs 1 to 3: the assembler's life, module code and literals.</summary>
 public unsafe class AsmTests {
-    static readonly z intT = Nodes.Type("System.Int32"), numT = Nodes.Type("Mpl.Run.NumVal");
+    static readonly Term intT = Nodes.Type("System.Int32"), numT = Nodes.Type("Mpl.Run.NumVal");
 
     [Fact]
     public void CreateAsmInBothModesAndDestroyEachWay() {
@@ -57,7 +57,7 @@ public unsafe class AsmTests {
     [InlineData(false)]
     public void ModuleVariablesAndLiterals(bool lightweight) {
         // a void module variable (a void method's result) gets no element, as it gets no field in type mode
-        z voidT = Nodes.Type("System.Void");
+        Term voidT = Nodes.Type("System.Void");
         Assert.Equal("after", Nodes.Run(lightweight, p => {
             Module1.BeginApp(p, Nodes.Type("System.Threading.Thread.Sleep(System.Int32)"), Nodes.Fn(intT, voidT), 1, false, null);
             Module1.Push(p, 0);

@@ -6,19 +6,19 @@ using Xunit;
 
 /// <summary>Job 7: data constructors and pattern matching.</summary>
 public unsafe class CaseTests {
-    static readonly z intT = Nodes.Type("System.Int32"), strT = Nodes.Type("System.String"), numT = Nodes.Type("Mpl.Run.NumVal");
+    static readonly Term intT = Nodes.Type("System.Int32"), strT = Nodes.Type("System.String"), numT = Nodes.Type("Mpl.Run.NumVal");
     // Types named by their representation: the kind of a Nodes.Data term would be its constructor count.
-    static readonly z voidT = Nodes.Type("System.Void"), dataT = Nodes.Type("Mpl.Run.Data"), objT = Nodes.Type("System.Object");
+    static readonly Term voidT = Nodes.Type("System.Void"), dataT = Nodes.Type("Mpl.Run.Data"), objT = Nodes.Type("System.Object");
 
-    static z[] F(params z[] f) { return f; }
+    static Term[] F(params Term[] f) { return f; }
 
     static Program S(string s) { return p => Module1.Push(p, Nodes.Type(s)); }
 
     /// <summary>A data type whose constructor k (tag k) has the fields f[k].</summary>
     unsafe class Ty {
         public void*** dt;
-        public z[][] f;
-        public Ty(params z[][] f) {
+        public Term[][] f;
+        public Ty(params Term[][] f) {
             this.f = f;
             IntPtr[] c = new IntPtr[f.Length];
             for (int i = 0; i < c.Length; i++)
@@ -34,7 +34,7 @@ public unsafe class CaseTests {
                 Module1.Push(p, C(k));
                 return;
             }
-            z[] fn = new z[args.Length + 1];
+            Term[] fn = new Term[args.Length + 1];
             f[k].CopyTo(fn, 0);
             fn[args.Length] = objT;
             Module1.BeginApp(p, C(k), Nodes.Fn(fn), args.Length, false, null);

@@ -5,15 +5,15 @@ using static Module1;
 
 /// <summary>Jobs 9 and 10: foreign names and dynamic definitions.</summary>
 public unsafe class ForeignTests {
-    static readonly z intT = Nodes.Type("System.Int32"), dblT = Nodes.Type("System.Double"), strT = Nodes.Type("System.String"),
+    static readonly Term intT = Nodes.Type("System.Int32"), dblT = Nodes.Type("System.Double"), strT = Nodes.Type("System.String"),
         chT = Nodes.Type("System.Char");
 
-    static void App(AsmProxy* p, string f, z ty, int n) { BeginApp(p, Nodes.Type(f), ty, n, false, null); }
+    static void App(AsmProxy* p, string f, Term ty, int n) { BeginApp(p, Nodes.Type(f), ty, n, false, null); }
 
     // A linked value applied as a function value: BeginApp on the value, then its arguments.
-    static void Linked(AsmProxy* p, string f, z ty, int n) { BeginApp(p, ty, n, false, null); Link(p, Nodes.Type(f)); BeginArgs(p); }
+    static void Linked(AsmProxy* p, string f, Term ty, int n) { BeginApp(p, ty, n, false, null); Link(p, Nodes.Type(f)); BeginArgs(p); }
 
-    static void Arg(AsmProxy* p, z t, int x) { BeginArg(p, t); Push(p, x); EndArg(p, t); }
+    static void Arg(AsmProxy* p, Term t, int x) { BeginArg(p, t); Push(p, x); EndArg(p, t); }
 
     // Convert.ToString(fix f n = n + y in f x): x read in the module's code, y inside the function.
     static object AddInFix(bool lw, Program defs, void* x, void* y) => Nodes.Run(lw, p => {
@@ -48,7 +48,7 @@ public unsafe class ForeignTests {
 
     [Theory] [InlineData(true)] [InlineData(false)]
     public void FieldMethodAndConstructorNames(bool lw) {
-        z chars = Nodes.Type("System.Char[]");
+        Term chars = Nodes.Type("System.Char[]");
         object r = Nodes.Run(lw, p => {
             App(p, "System.String.Concat( System.String , System.String, System.String )", Nodes.Fn(strT, strT, strT, strT), 3);
             // new String("hello".ToCharArray(1, 3)): the receiver comes first

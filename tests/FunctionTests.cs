@@ -6,18 +6,18 @@ using Xunit;
 
 /// <summary>Jobs 4 to 6: let, application, functions and closures.</summary>
 public unsafe class FunctionTests {
-    static readonly z I = Nodes.Type("System.Int32"), S = Nodes.Type("System.String"), B = Nodes.Type("System.Boolean"), D = Nodes.Type("System.Double");
-    static readonly z N = Nodes.Type("Mpl.Run.NumVal"), II = Nodes.Fn(I, I), III = Nodes.Fn(I, I, I), IIB = Nodes.Fn(I, I, B);
-    static readonly z I5 = Nodes.Fn(I, I, I, I, I, I);
+    static readonly Term I = Nodes.Type("System.Int32"), S = Nodes.Type("System.String"), B = Nodes.Type("System.Boolean"), D = Nodes.Type("System.Double");
+    static readonly Term N = Nodes.Type("Mpl.Run.NumVal"), II = Nodes.Fn(I, I), III = Nodes.Fn(I, I, I), IIB = Nodes.Fn(I, I, B);
+    static readonly Term I5 = Nodes.Fn(I, I, I, I, I, I);
     static readonly void*** boolean = Nodes.DataType((IntPtr)Nodes.Con(0), (IntPtr)Nodes.Con(1));
 
-    static aa Vec(params IntPtr[] v) => Nodes.Vec(v);
+    static Vector Vec(params IntPtr[] v) => Nodes.Vec(v);
     static IntPtr P(void* v) => (IntPtr)v;
     static Action Int(AsmProxy* p, int i) => () => Module1.Push(p, i);
     static Action Var(AsmProxy* p, void* v) => () => Module1.Push(p, v);
 
     // Arguments of type ty, then the end of the application.
-    static void Args(AsmProxy* p, z ty, params Action[] args) {
+    static void Args(AsmProxy* p, Term ty, params Action[] args) {
         foreach (Action a in args) {
             Module1.BeginArg(p, ty);
             a();
@@ -25,11 +25,11 @@ public unsafe class FunctionTests {
         }
         Module1.PopContext(p);
     }
-    static Action Call(AsmProxy* p, void* f, z ty, bool tail, params Action[] args) => () => {
+    static Action Call(AsmProxy* p, void* f, Term ty, bool tail, params Action[] args) => () => {
         Module1.BeginApp(p, f, ty, args.Length, tail, null);
         Args(p, I, args);
     };
-    static Action Prim(AsmProxy* p, int op, z ty, params Action[] args) => () => {
+    static Action Prim(AsmProxy* p, int op, Term ty, params Action[] args) => () => {
         Module1.BeginApp(p, op, ty, args.Length, false, null);
         Args(p, I, args);
     };
@@ -48,7 +48,7 @@ public unsafe class FunctionTests {
         Module1.EndCase(p);
     };
     // fix fs[i] ps[i] = bodies[i] in body
-    static void Fix(AsmProxy* p, bool cont, aa fs, aa free, aa[] ps, Action[] bodies, Action body) {
+    static void Fix(AsmProxy* p, bool cont, Vector fs, Vector free, Vector[] ps, Action[] bodies, Action body) {
         Module1.BeginFix(p, cont, fs, free);
         for (int i = 0; i < ps.Length; i++)
             Module1.DefineFunction(p, i, ps[i], null);
@@ -204,12 +204,12 @@ public unsafe class FunctionTests {
     [InlineData(true)]
     [InlineData(false)]
     public void ConstructorsAndPrimitivesAsFunctionValues(bool lightweight) {
-        z O = Nodes.Type("System.Object");
-        foreach (z[][] fs in new[] { new[] { new[] { I, I } }, new[] { new[] { I, I, I }, new z[0] }, new[] { new[] { S }, new[] { N } }, new[] { new[] { I, I, I }, new[] { I }, new z[0] } }) {
+        Term O = Nodes.Type("System.Object");
+        foreach (Term[][] fs in new[] { new[] { new[] { I, I } }, new[] { new[] { I, I, I }, new Term[0] }, new[] { new[] { S }, new[] { N } }, new[] { new[] { I, I, I }, new[] { I }, new Term[0] } }) {
             void*** dt = Nodes.DataType(fs.Select((t, i) => (IntPtr)Nodes.Con(i, t)).ToArray());
-            z[] f = fs[0];
+            Term[] f = fs[0];
             int n = f.Length;
-            z fn = Nodes.Fn(f.Concat(new[] { O }).ToArray());
+            Term fn = Nodes.Fn(f.Concat(new[] { O }).ToArray());
             object Build(int form) => Nodes.Run(lightweight, p => {
                 Action[] args = { n == 1 ? () => Module1.Push(p, Nodes.Type("x")) : Int(p, 1), Int(p, 2), Int(p, 3) };
                 Module1.GetDataRep(p, dt);
@@ -231,7 +231,7 @@ public unsafe class FunctionTests {
             Assert.Equal(Show(Build(0)), Show(Build(2)));
         }
         foreach (bool i in new[] { true, false }) {
-            z t = i ? I : D;
+            Term t = i ? I : D;
             Assert.Equal(i ? 42 : (object)3.5, Nodes.Run(lightweight, p => {
                 Module1.BeginApp(p, Nodes.Fn(t, O), 1, false, null);
                 Module1.BeginApp(p, i ? 0 : 4, Nodes.Fn(t, t, t), 1, false, null);

@@ -7,14 +7,14 @@ unsafe delegate void Code(AsmProxy* p, void* f);
 
 /// <summary>Job 11: the region format: stack depth, tracing, the failing call's tag, exported values.</summary>
 public unsafe class RegionTests {
-	static readonly z S = Nodes.Type("System.String"), I = Nodes.Type("System.Int32");
+	static readonly Term S = Nodes.Type("System.String"), I = Nodes.Type("System.Int32");
 	static readonly void*** Bool = Nodes.DataType((IntPtr)Nodes.Con(0), (IntPtr)Nodes.Con(1));
 	static readonly void* n = Nodes.Var("n", I);
-	static z ft;
-	static readonly z Concat = Nodes.Type("System.String.Concat(System.String, System.String)"), ToStr = Nodes.Type("System.Convert.ToString(System.Int32)");
+	static Term ft;
+	static readonly Term Concat = Nodes.Type("System.String.Concat(System.String, System.String)"), ToStr = Nodes.Type("System.Convert.ToString(System.Int32)");
 	public static NumVal Undefined;
 
-	static void Call(AsmProxy* p, z f, z ty, bool tail, int tag, params Action[] args) {
+	static void Call(AsmProxy* p, Term f, Term ty, bool tail, int tag, params Action[] args) {
 		Module1.BeginApp(p, f, ty, args.Length, tail, tag == 0 ? null : Nodes.Tag(tag));
 		foreach (Action a in args) a();
 		Module1.PopContext(p);
@@ -29,7 +29,7 @@ public unsafe class RegionTests {
 	static void Str(AsmProxy* p, int tag, void* v) { Call(p, ToStr, Nodes.Fn(I, S), true, tag, () => Module1.Push(p, v)); }
 
 	// fix f n = case n < 1 of true -> lo | false -> hi in top
-	static object Run(bool lw, bool region, z r, Code lo, Code hi, Code top) {
+	static object Run(bool lw, bool region, Term r, Code lo, Code hi, Code top) {
 		void* f = Nodes.Var("f", ft = Nodes.Fn(I, r));
 		return Nodes.Run(lw, p => {
 			Module1.GetDataRep(p, Bool);

@@ -5,16 +5,16 @@ using Xunit;
 
 /// <summary>Job 8: exception blocks, Throw and the value, returns and fall-through of a block.</summary>
 public unsafe class TryTests {
-	static readonly z S = Nodes.Type("System.String"), I = Nodes.Type("System.Int32"), E = Nodes.Type("System.Exception");
+	static readonly Term S = Nodes.Type("System.String"), I = Nodes.Type("System.Int32"), E = Nodes.Type("System.Exception");
 	static readonly void*** Bool = Nodes.DataType((IntPtr)Nodes.Con(0), (IntPtr)Nodes.Con(1));
 	static readonly void* e = Nodes.Var("e", E);
-	static readonly z Concat = Nodes.Type("System.String.Concat(System.String, System.String)"), ToStr = Nodes.Type("System.Convert.ToString(System.Int32)");
-	static readonly z Msg = Nodes.Type("System.Exception.get_Message"), Sub = Nodes.Type("Mpl.Run.Primitive.ISub");
+	static readonly Term Concat = Nodes.Type("System.String.Concat(System.String, System.String)"), ToStr = Nodes.Type("System.Convert.ToString(System.Int32)");
+	static readonly Term Msg = Nodes.Type("System.Exception.get_Message"), Sub = Nodes.Type("Mpl.Run.Primitive.ISub");
 
 	static void Str(AsmProxy* p, string s) { Module1.Push(p, Nodes.Type(s)); }
 
 	// f(args): a foreign method or a module function.
-	static void Call(AsmProxy* p, z f, z ty, bool tail, params Action[] args) {
+	static void Call(AsmProxy* p, Term f, Term ty, bool tail, params Action[] args) {
 		Module1.BeginApp(p, f, ty, args.Length, tail, null);
 		foreach (Action a in args) a();
 		Module1.PopContext(p);

@@ -221,7 +221,7 @@ unsafe class MethodFunction : IlEmit {
 	/// The parameters are arguments after the closure arguments, or locals for an inline function;
 	/// a void parameter has no place.
 	/// </summary>
-	public override void DeclareFunction(aa args, Tag* einfo) {
+	public override void DeclareFunction(Vector args, Tag* einfo) {
 		int n = (int)Module1.VectorSize(&args);
 		m_params = new Type[n];
 		for (int i = 0; i < n; i++)
@@ -242,9 +242,9 @@ unsafe class MethodFunction : IlEmit {
 		}
 	}
 
-	static void* Param(aa args, int i) { return (void*)(uint)((int*)args.m_begin)[i]; }
+	static void* Param(Vector args, int i) { return (void*)(uint)((int*)args.m_begin)[i]; }
 
-	public override MetaObj[] CreateParameterEnv(aa args) { return m_env; }
+	public override MetaObj[] CreateParameterEnv(Vector args) { return m_env; }
 
 	public override MethodInfo GetMethod(bool may_emit) { return m_mi; }
 
@@ -416,7 +416,7 @@ unsafe abstract class Constructor : Callable {
 	/// <summary>
 	/// A nullary constructor binds nothing.
 	/// </summary>
-	public virtual MetaObj[] Deconstruct(MetaObj loc, aa vs) { return new MetaObj[0]; }
+	public virtual MetaObj[] Deconstruct(MetaObj loc, Vector vs) { return new MetaObj[0]; }
 
 	public override void CallFunc(IlEmit emit, int nargs, bool tail, Tag* einfo, Type return_type, Type[] parameters) { LdVal(emit); }
 }

@@ -57,9 +57,9 @@ unsafe class Ctxt {
 
 	public virtual void BegArg(IlAsm bcasm) { IlAsm.Raise("argument outside an application"); }
 
-	public virtual void EndArg(IlAsm bcasm, z ty) { IlAsm.Raise("argument outside an application"); }
+	public virtual void EndArg(IlAsm bcasm, Term ty) { IlAsm.Raise("argument outside an application"); }
 
-	public virtual void BegConstructorAlternative(IlAsm bcasm, void** c, aa vs) { IlAsm.Raise("alternative outside a case"); }
+	public virtual void BegConstructorAlternative(IlAsm bcasm, void** c, Vector vs) { IlAsm.Raise("alternative outside a case"); }
 
 	public virtual void BegConstructorAlternative(IlAsm bcasm, void** c) { IlAsm.Raise("alternative outside a case"); }
 
@@ -69,7 +69,7 @@ unsafe class Ctxt {
 
 	public virtual void BegDefaultAlternative(IlAsm bcasm) { IlAsm.Raise("alternative outside a case"); }
 
-	public virtual void DeclareFunction(int i, aa args, Tag* einfo) { IlAsm.Raise("function outside a fix"); }
+	public virtual void DeclareFunction(int i, Vector args, Tag* einfo) { IlAsm.Raise("function outside a fix"); }
 
 	public virtual IlEmit BegFunction() { IlAsm.Raise("function outside a fix"); return null; }
 
@@ -82,7 +82,7 @@ unsafe partial class CtxtFix {
 	/// free variables: their values are loaded here, in the enclosing code, into the closure
 	/// instance that BegFixBody saves.
 	/// </summary>
-	void CreateEnv(aa fix_vars, aa free_vars, IlAsm bcasm) {
+	void CreateEnv(Vector fix_vars, Vector free_vars, IlAsm bcasm) {
 		m_clo = new FixClo(bcasm, bcasm.ModuleClosure());
 		int nfix = (int)Module1.VectorSize(&fix_vars);
 		int* fv = (int*)fix_vars.m_begin;

@@ -161,7 +161,7 @@ unsafe class DataConstructor : Constructor {
 	/// The scrutinee on the stack is consumed: its field array goes into a local, and each bound
 	/// variable reads its element.
 	/// </summary>
-	public override MetaObj[] Deconstruct(MetaObj loc, aa vs) {
+	public override MetaObj[] Deconstruct(MetaObj loc, Vector vs) {
 		IlEmit emit = (IlEmit)loc;
 		emit.emit_instr(OpCodes.Castclass, typeof(Data));
 		emit.Ldfld(typeof(Data).GetField("Fields"));

@@ -33,7 +33,7 @@ struct Asm {
 
 /// <summary>
 /// The caller's callback table, through which IlAsm asks about the caller's nodes: variables
-/// (void*), constructors (void**), data types (void***) and terms (z). A term is of kind TermName
+/// (void*), constructors (void**), data types (void***) and terms (Term). A term is of kind TermName
 /// (its text names a CLR type or a foreign name), TermFunction (parts: the parameter types, then
 /// the result type) or TermData (the term's node is the data type).
 /// </summary>
@@ -53,17 +53,17 @@ unsafe struct AstInfo {
 
 	// Function pointers are kept untyped: Mono cannot lay out a field of function pointer type.
 	public sbyte* GetVarName(void* v) { return ((delegate*<void*, sbyte*>)VarName)(v); }
-	public z GetVarType(void* v) { return ((delegate*<void*, z>)VarType)(v); }
+	public Term GetVarType(void* v) { return ((delegate*<void*, Term>)VarType)(v); }
 	public bool GetVarExported(void* v) { return ((delegate*<void*, bool>)VarExported)(v); }
 	public int GetConTag(void** c) { return ((delegate*<void**, int>)ConTag)(c); }
 	public int GetConArity(void** c) { return ((delegate*<void**, int>)ConArity)(c); }
-	public z GetConField(void** c, int i) { return ((delegate*<void**, int, z>)ConField)(c, i); }
+	public Term GetConField(void** c, int i) { return ((delegate*<void**, int, Term>)ConField)(c, i); }
 	public int GetDataSize(void*** d) { return ((delegate*<void***, int>)DataSize)(d); }
 	public void** GetDataCon(void*** d, int i) { return ((delegate*<void***, int, void**>)DataCon)(d, i); }
-	public int GetTermKind(z t) { return ((delegate*<z, int>)TermKind)(t); }
-	public int GetTermSize(z t) { return ((delegate*<z, int>)TermSize)(t); }
-	public z GetTermPart(z t, int i) { return ((delegate*<z, int, z>)TermPart)(t, i); }
-	public sbyte* GetTermText(z t) { return ((delegate*<z, sbyte*>)TermText)(t); }
+	public int GetTermKind(Term t) { return ((delegate*<Term, int>)TermKind)(t); }
+	public int GetTermSize(Term t) { return ((delegate*<Term, int>)TermSize)(t); }
+	public Term GetTermPart(Term t, int i) { return ((delegate*<Term, int, Term>)TermPart)(t, i); }
+	public sbyte* GetTermText(Term t) { return ((delegate*<Term, sbyte*>)TermText)(t); }
 }
 
 /// <summary>
@@ -118,7 +118,7 @@ unsafe class IlAsm {
 		return p;
 	}
 
-	static string Text(z t) { return new string(s_info->GetTermText(t)); }
+	static string Text(Term t) { return new string(s_info->GetTermText(t)); }
 
 	// ------ types ------
 
@@ -134,7 +134,7 @@ unsafe class IlAsm {
 	/// A name term names a CLR type (the runtime's types by their full name too), a function type is
 	/// a function object, and a data type is its representation.
 	/// </summary>
-	public static Type TranslateType(z t) {
+	public static Type TranslateType(Term t) {
 		switch (s_info->GetTermKind(t)) {
 		case TermFunction:
 			return FcnType();
@@ -154,17 +154,17 @@ unsafe class IlAsm {
 	/// than its parameters, the result type's own result when more. A type that is no function
 	/// type gives object.
 	/// </summary>
-	public static Type GetReturnType(z ty, uint n) {
+	public static Type GetReturnType(Term ty, uint n) {
 		if (s_info->GetTermKind(ty) != TermFunction)
 			return n == 0 ? TranslateType(ty) : ObjType();
 		uint k = (uint)s_info->GetTermSize(ty) - 1;
 		if (n < k)
 			return FcnType();
-		z r = s_info->GetTermPart(ty, (int)k);
+		Term r = s_info->GetTermPart(ty, (int)k);
 		return n == k ? TranslateType(r) : GetReturnType(r, n - k);
 	}
 
-	public static Type[] GetParameterTypes(z ty, uint n) {
+	public static Type[] GetParameterTypes(Term ty, uint n) {
 		Type[] p = new Type[n];
 		for (uint i = 0; i < n; ) {
 			if (s_info->GetTermKind(ty) != TermFunction) {
@@ -239,13 +239,13 @@ unsafe class IlAsm {
 
 	// ------ what the forwarders call ------
 
-	public void beg_fix(bool is_continuation, aa functions, aa free) { PushCtxt(new CtxtFix(m_ctxt, this, is_continuation, &functions, &free)); }
+	public void beg_fix(bool is_continuation, Vector functions, Vector free) { PushCtxt(new CtxtFix(m_ctxt, this, is_continuation, &functions, &free)); }
 
 	public void end_fix() { PopCtxt(); }
 
-	public void def_function(int i, aa parameters, Tag* einfo) { m_ctxt.DeclareFunction(i, parameters, einfo); }
+	public void def_function(int i, Vector parameters, Tag* einfo) { m_ctxt.DeclareFunction(i, parameters, einfo); }
 
-	public void beg_function(aa parameters, Tag* einfo) { PushCtxt(new CtxtLam(m_ctxt, m_ctxt.BegFunction(), parameters, einfo)); }
+	public void beg_function(Vector parameters, Tag* einfo) { PushCtxt(new CtxtLam(m_ctxt, m_ctxt.BegFunction(), parameters, einfo)); }
 
 	public void end_function() {
 		PopCtxt();
@@ -260,15 +260,15 @@ unsafe class IlAsm {
 
 	public void end_let() { PopCtxt(); }
 
-	public void beg_app(z f, z ty, int n, bool tail, Tag* einfo) { App((MetaObj)ForeignValue(Text(f)), ty, n, tail, einfo); }
+	public void beg_app(Term f, Term ty, int n, bool tail, Tag* einfo) { App((MetaObj)ForeignValue(Text(f)), ty, n, tail, einfo); }
 
-	public void beg_app(void* f, z ty, int n, bool tail, Tag* einfo) { App(m_ctxt.lookup(f), ty, n, tail, einfo); }
+	public void beg_app(void* f, Term ty, int n, bool tail, Tag* einfo) { App(m_ctxt.lookup(f), ty, n, tail, einfo); }
 
 	/// <summary>
 	/// A primitive of the runtime's table: late bound when it names a foreign member, inline code
 	/// when it has opcodes or a code object and gets all its arguments, else a call of its method.
 	/// </summary>
-	public void beg_app(int op, z ty, int n, bool tail, Tag* einfo) {
+	public void beg_app(int op, Term ty, int n, bool tail, Tag* einfo) {
 		Primitive p = Primitive.Table[op];
 		MetaObj f;
 		if (p.m_foreign != null)
@@ -280,17 +280,17 @@ unsafe class IlAsm {
 		App(f, ty, n, tail, einfo);
 	}
 
-	public void beg_app(void** op, z ty, int n, bool tail, Tag* einfo) { App(GetConRep(op), ty, n, tail, einfo); }
+	public void beg_app(void** op, Term ty, int n, bool tail, Tag* einfo) { App(GetConRep(op), ty, n, tail, einfo); }
 
-	public void beg_app(z ty, int n, bool tail, Tag* einfo) { App(null, ty, n, tail, einfo); }
+	public void beg_app(Term ty, int n, bool tail, Tag* einfo) { App(null, ty, n, tail, einfo); }
 
-	void App(MetaObj f, z ty, int n, bool tail, Tag* einfo) { PushCtxt(new CtxtApp(m_ctxt, f, n, ty, tail, einfo)); }
+	void App(MetaObj f, Term ty, int n, bool tail, Tag* einfo) { PushCtxt(new CtxtApp(m_ctxt, f, n, ty, tail, einfo)); }
 
 	public void beg_args() { m_ctxt.BegArgs(this); }
 
-	public void beg_arg(z ty) { m_ctxt.BegArg(this); }
+	public void beg_arg(Term ty) { m_ctxt.BegArg(this); }
 
-	public void end_arg(z ty) { m_ctxt.EndArg(this, ty); }
+	public void end_arg(Term ty) { m_ctxt.EndArg(this, ty); }
 
 	public void Throw(sbyte* x) { m_emit.emit_raise(new string(x)); }
 
@@ -303,13 +303,13 @@ unsafe class IlAsm {
 	/// <summary>
 	/// A name term is pushed as its text.
 	/// </summary>
-	public void Push(z x) { m_emit.emit_string(Text(x)); }
+	public void Push(Term x) { m_emit.emit_string(Text(x)); }
 
 	public void Push(double re, double im) { m_mod.MplConstant(re, im).LdVal(m_emit); }
 
 	public void Push(void* v) { m_ctxt.lookup(v).LdVal(m_emit); }
 
-	public void Link(z name) { ((MetaObj)ForeignValue(Text(name))).LdVal(m_emit); }
+	public void Link(Term name) { ((MetaObj)ForeignValue(Text(name))).LdVal(m_emit); }
 
 	/// <summary>
 	/// Defines a dynamic variable of the module with the value on the stack.
@@ -325,7 +325,7 @@ unsafe class IlAsm {
 
 	public void beg_case(void*** dp, int nalts) { PushCtxt(new CtxtCase(m_ctxt, GetDataRep(dp), nalts)); }
 
-	public void beg_alt(void** c, aa vs) { m_ctxt.BegConstructorAlternative(this, c, vs); }
+	public void beg_alt(void** c, Vector vs) { m_ctxt.BegConstructorAlternative(this, c, vs); }
 
 	public void beg_alt(void** c) { m_ctxt.BegConstructorAlternative(this, c); }
 

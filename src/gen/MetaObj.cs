@@ -94,7 +94,7 @@ unsafe class MetaObj {
 		}
 	}
 
-	public virtual void EndArg(IlEmit emit, int i, z ty, int nargs) {
+	public virtual void EndArg(IlEmit emit, int i, Term ty, int nargs) {
 		EndArg(emit, i, IlAsm.TranslateType(ty), nargs);
 	}
 
@@ -111,9 +111,9 @@ unsafe class MetaObj {
 			emit.emit_instr(OpCodes.Stelem_Ref);
 	}
 
-	public virtual void DeclareFunction(aa args, Tag* einfo) { IlAsm.Raise("not implemented"); }
+	public virtual void DeclareFunction(Vector args, Tag* einfo) { IlAsm.Raise("not implemented"); }
 
-	public virtual MetaObj[] CreateParameterEnv(aa args) { IlAsm.Raise("not implemented"); return null; }
+	public virtual MetaObj[] CreateParameterEnv(Vector args) { IlAsm.Raise("not implemented"); return null; }
 
 	public virtual void FinishClosure(IlAsm bcasm, bool region) { IlAsm.Raise("not implemented"); }
 

@@ -16,7 +16,7 @@ unsafe class VoidConstructor : Constructor {
 	public override int Arity() { return 0; }
 	public override Type ReturnType() { return IlAsm.VoidType(); }
 	public override Type[] MplParameterTypes() { return new Type [0]; }
-	public override MetaObj[] Deconstruct(MetaObj loc, aa vs) { return new MetaObj[0]; }
+	public override MetaObj[] Deconstruct(MetaObj loc, Vector vs) { return new MetaObj[0]; }
 }
 
 /// <summary>
@@ -49,7 +49,7 @@ unsafe class BoxConstructor : Constructor {
 	/// single field, cast or unboxed to its type into a local that the bound variable names; with no
 	/// variables it is dropped.
 	/// </summary>
-	public override MetaObj[] Deconstruct(MetaObj loc, aa vs) { 
+	public override MetaObj[] Deconstruct(MetaObj loc, Vector vs) { 
 		IlEmit emit = (IlEmit)loc;
 		MetaObj[] v = new MetaObj [Module1.VectorSize(&vs)];
 		if (v.Length == 0) {
@@ -170,7 +170,7 @@ unsafe class IlOpCode : Callable {
 			m_code.BegArg(emit.GetIlGenerator(), i);
 	}
 
-	public override void EndArg(IlEmit emit, int i, z ty, int nargs) {
+	public override void EndArg(IlEmit emit, int i, Term ty, int nargs) {
 		if (m_code != null)
 			m_code.EndArg(emit.GetIlGenerator(), i);
 	}
@@ -189,7 +189,7 @@ unsafe class CtxtApp : Ctxt {
 	private bool m_tail;
 	private Tag* m_einfo;
 
-	public CtxtApp(Ctxt parent, MetaObj func, int nargs, z ty, bool tail_call, Tag* einfo) : base(parent) {
+	public CtxtApp(Ctxt parent, MetaObj func, int nargs, Term ty, bool tail_call, Tag* einfo) : base(parent) {
 		m_func = func;
 		m_nargs = nargs;
 		m_arg = 0;
@@ -231,7 +231,7 @@ unsafe class CtxtApp : Ctxt {
 	public override void BegArg(IlAsm bcasm) {
 		m_func.BegArg(bcasm.Emitter(), m_arg, m_nargs);
 	}
-	public override void EndArg(IlAsm bcasm, z ty) {
+	public override void EndArg(IlAsm bcasm, Term ty) {
 		m_func.EndArg(bcasm.Emitter(), m_arg, ty, m_nargs);
 		// Advancing after each argument keeps BegArg and EndArg on the same index.
 		m_arg++;
@@ -296,7 +296,7 @@ unsafe class CtxtCase : Ctxt {
 			bcasm.Emitter().emit_label_def(m_k_label);
 	}
 
-	public override void BegConstructorAlternative(IlAsm bcasm, void** c, aa vs) {
+	public override void BegConstructorAlternative(IlAsm bcasm, void** c, Vector vs) {
 		BegConstructorAlternative(bcasm, c);
 		m_env = bcasm.GetConRep(c).Deconstruct(bcasm.Emitter(), vs);
 	}
@@ -535,7 +535,7 @@ unsafe partial class CtxtFix : Ctxt {
 	private IlAsm m_asm;
 	private Closure m_clo;
 
-	public unsafe CtxtFix(Ctxt parent, IlAsm bcasm, bool is_continuation, aa* fix_vars, aa* free_vars) : base(parent) {
+	public unsafe CtxtFix(Ctxt parent, IlAsm bcasm, bool is_continuation, Vector* fix_vars, Vector* free_vars) : base(parent) {
 		m_captured = 0;
 		m_continuation = is_continuation;
 		m_assembling_body = false;
@@ -618,7 +618,7 @@ unsafe partial class CtxtFix : Ctxt {
 		}
 	}
 
-	public override void DeclareFunction(int i, aa args, Tag* einfo) {
+	public override void DeclareFunction(int i, Vector args, Tag* einfo) {
 		m_fix_env[i].DeclareFunction(args,einfo);
 	}
 
@@ -644,7 +644,7 @@ unsafe class CtxtLam : Ctxt {
 	private bool m_trace;
 	private MetaObj m_einfo_local;
 
-	public CtxtLam(Ctxt parent,IlEmit func, aa args, Tag* einfo) : base(parent) {
+	public CtxtLam(Ctxt parent,IlEmit func, Vector args, Tag* einfo) : base(parent) {
 		m_func = func;
 		m_einfo = einfo;
 		m_func.EnableTracing(ShouldTrace());
