@@ -87,9 +87,10 @@ partial class Module1 {
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        // Reports true when ew() holds and bx is clear, or when ex() holds, ca is clear and the
-        // native startup state is still zero.
-        return (byte)((ew() && !bx) || (ex() && !ca && (int)__native_startup_state == 0) ? 1 : 0) != 0;
+        // Reports true when CanRunManagedInitialization() holds and managedInitialized is clear, or
+        // when IsNativeUninitialized() holds, nativeInitialized is clear and the native startup
+        // state is still uninitialized.
+        return (CanRunManagedInitialization() && !managedInitialized) || (IsNativeUninitialized() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
     }
 
     internal static unsafe void InitializeDefaultDomain(g.LanguageSupport* languageSupport)
@@ -97,7 +98,7 @@ partial class Module1 {
         // Sets the failure message before calling ez, so a throw from ez is reported with this
         // text.
         SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        ez();
+        InitializeDefaultDomainHandle();
     }
 
     [System.Diagnostics.DebuggerStepThrough]
@@ -106,7 +107,7 @@ partial class Module1 {
         // Sets the message first so that a failed unload-event registration is reported with its
         // own text.
         SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
-        io(new System.EventHandler(DomainUnload));
+        RegisterUnloadHandler(new System.EventHandler(DomainUnload));
     }
 
     internal static void RunAppExitCallback()
@@ -120,16 +121,16 @@ partial class Module1 {
         _exit_callback();
         // Clears the flags after the exit callbacks have run, so that a later load starts
         // initialization again.
-        bx = false;
-        if (cf)
+        managedInitialized = false;
+        if (nativeStartupFinished)
         {
-            // Runs the C runtime exit and puts startup back to uninitialized only when cf says
+            // Runs the C runtime exit and puts startup back to uninitialized only when nativeStartupFinished says
             // native startup had finished.
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            cf = false;
+            nativeStartupFinished = false;
         }
-        ca = false;
+        nativeInitialized = false;
         return 0;
     }
 
@@ -141,13 +142,13 @@ partial class Module1 {
         // nothing runs unless the module loaded.
         if (moduleLoaded != 0 && System.Threading.Interlocked.Exchange(ref exitCallbackRan, 1) == 0)
         {
-            // The decrement comes before the callbacks, so fr() runs only for the caller that
-            // drops cb to zero, and only after the callbacks.
-            bool flag = System.Threading.Interlocked.Decrement(ref cb) == 0;
+            // The decrement comes before the callbacks, so RunProcessExit() runs only for the caller that
+            // drops loadCount to zero, and only after the callbacks.
+            bool lastReference = System.Threading.Interlocked.Decrement(ref loadCount) == 0;
             _app_exit_callback();
-            if ((byte)(flag ? 1 : 0) != 0)
+            if (lastReference)
             {
-                fr();
+                RunProcessExit();
             }
         }
     }
@@ -159,23 +160,23 @@ partial class Module1 {
         try
         {
             // Undoes the increment LoadModule made, and only the caller that reaches zero runs
-            // fr().
-            bool decremented_reissue_ref = (byte)(System.Threading.Interlocked.Decrement(ref cb) == 0 ? 1 : 0) != 0;
+            // RunProcessExit().
+            bool lastReference = System.Threading.Interlocked.Decrement(ref loadCount) == 0;
             RunAppExitCallback();
-            if (decremented_reissue_ref)
+            if (lastReference)
             {
-                fr();
+                RunProcessExit();
             }
         }
         catch (System.Exception exception)
         {
-            // Any failure during cleanup goes to ik along with the load exception that started it;
+            // Any failure during cleanup goes to ThrowNestedModuleLoadException along with the load exception that started it;
             // a non-CLS throw passes null.
-            ik(innerException, exception);
+            ThrowNestedModuleLoadException(innerException, exception);
         }
         catch
         {
-            ik(innerException, null);
+            ThrowNestedModuleLoadException(innerException, null);
         }
     }
 
@@ -183,44 +184,44 @@ partial class Module1 {
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     internal static unsafe void LoadModule(g.LanguageSupport* languageSupport)
     {
-        bool localFlag = false;
+        bool countRaised = false;
         System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            // This message is the default; steps inside fo may replace it before the catch reads
+            // This message is the default; steps inside InitializeModule may replace it before the catch reads
             // it back.
             SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load.\n");
             System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
             // The increment sits in a finally of a constrained region, so a thread abort cannot
-            // fall between the increment and setting localFlag.
+            // fall between the increment and setting countRaised.
             try
             {
             }
             finally
             {
-                System.Threading.Interlocked.Increment(ref cb);
-                localFlag = true;
+                System.Threading.Interlocked.Increment(ref loadCount);
+                countRaised = true;
             }
-            fo(languageSupport);
+            InitializeModule(languageSupport);
         }
         catch (System.Exception exception)
         {
             // Cleanup runs only when the count was raised, so a failure before that point does not
-            // decrement cb.
-            if (localFlag)
+            // decrement loadCount.
+            if (countRaised)
             {
                 Cleanup(languageSupport, exception);
             }
             // Reports whatever message was set last, which names the stage that failed.
-            ii(GetMessage((HandleSlot*)languageSupport), exception);
+            ThrowModuleLoadException(GetMessage((HandleSlot*)languageSupport), exception);
         }
         catch
         {
-            if (localFlag)
+            if (countRaised)
             {
                 Cleanup(languageSupport, null);
             }
-            ii(GetMessage((HandleSlot*)languageSupport), null);
+            ThrowModuleLoadException(GetMessage((HandleSlot*)languageSupport), null);
         }
     }
 
@@ -239,36 +240,35 @@ partial class Module1 {
 
     internal static unsafe void RegisterAtExit()
     {
-        // Registers gf with the per-appdomain exit list.
-        _atexit_m_appdomain(&gf);
+        // Registers ResetDomainState with the per-appdomain exit list.
+        _atexit_m_appdomain(&ResetDomainState);
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool EnsureInitialized()
     {
-        // Initializes only when gd() is false, then checks again so the caller learns whether it
+        // Initializes only when IsInitialized() is false, then checks again so the caller learns whether it
         // worked.
-        if (!gd())
+        if (!IsInitialized())
         {
-            gc();
+            RunInitialization();
         }
-        return gd();
+        return IsInitialized();
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool moduleInitialized = true;
         int result = 0;
-        if (EnsureInitialized() == moduleInitialized)
+        if (EnsureInitialized())
         {
             // Both exit lists start with 32 function-pointer entries; the begin and end pointers
             // start equal, meaning the list is empty.
             System.IntPtr mem = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(delegate*<void>));
-            co = (delegate*<void>*)mem.ToPointer();
-            cn = co;
-            cm = 32;
+            __onexitbegin_m = (delegate*<void>*)mem.ToPointer();
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size_m = 32;
             result = 1;
         }
         return result;
@@ -277,8 +277,7 @@ partial class Module1 {
     [System.Diagnostics.DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool moduleInitialized = true;
-        if (EnsureInitialized() == moduleInitialized)
+        if (EnsureInitialized())
         {
             System.IntPtr mem = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(delegate*<void>));
             __onexitbegin_app_domain = (delegate*<void>*)mem.ToPointer();
@@ -344,8 +343,8 @@ partial class Module1 {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).Finish();
-        // After Finish, the int at offset 12 of the proxy is copied into eo.
-        eo = *(int*)((nint)proxy + 12);
+        // After Finish, the int at offset 12 of the proxy is copied into currentProxy.
+        currentProxy = *(int*)((nint)proxy + 12);
     }
 
     internal static unsafe void BeginFix(gen.AsmProxy* proxy, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool is_continuation, Vector functions, Vector free)
@@ -654,23 +653,23 @@ partial class Module1 {
 
     internal static unsafe void DestroyAsm(gen.Asm* asm)
     {
-        jh((Hex.Component*)asm);
+        DestroyComponent((Hex.Component*)asm);
     }
 
     internal static unsafe void DestroyAsmProxy(gen.AsmProxy* proxy)
     {
-        // The proxy's inner part starts at byte offset 16; it is released by ic and then jc.
+        // The proxy's inner part starts at byte offset 16; it is released by FreeAsmHandle and then DestroyAttachment.
         gen.AsmProxy* inner = (gen.AsmProxy*)((nint)proxy + 16);
-        ic(inner);
-        jc((Attachment*)inner);
+        FreeAsmHandle(inner);
+        DestroyAttachment((Attachment*)inner);
     }
 
     internal static unsafe void DestroyAsmAttachment(gen.Asm* asm)
     {
         // The attachment part sits at byte offset 8 of the Asm.
         gen.Asm* inner = (gen.Asm*)((nint)asm + 8);
-        jh((Hex.Component*)inner);
-        jc((Attachment*)inner);
+        DestroyComponent((Hex.Component*)inner);
+        DestroyAttachment((Attachment*)inner);
     }
 
     internal static unsafe gen.Asm* CreateAsm(void* rootTypeBuilder, gen.AstInfo* astInfoCallback, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool lightweight_code_generation, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool mathcad_region_format)
@@ -688,7 +687,7 @@ partial class Module1 {
                 {
                     // A null allocation gives a null result with no IlAsm built, so callers have
                     // to check for null.
-                    lightweightResult = gu(lightweightProxy, new gen.IlAsm(null, rootTypeBuilder, astInfoCallback, mathcad_region_format), 1);
+                    lightweightResult = ConstructProxy(lightweightProxy, new gen.IlAsm(null, rootTypeBuilder, astInfoCallback, mathcad_region_format), 1);
                 }
                 else
                 {
@@ -698,7 +697,7 @@ partial class Module1 {
             }
             finally
             {
-                // If IlAsm or gu throws, the native block is freed here so it does not leak; on
+                // If IlAsm or ConstructProxy throws, the native block is freed here so it does not leak; on
                 // success the proxy owns it.
                 if (!lightweightConstructed)
                 {
@@ -719,7 +718,7 @@ partial class Module1 {
         {
             if (proxy != null)
             {
-                result = gu(proxy, new gen.IlAsm(typeBuilder, null, astInfoCallback, mathcad_region_format), 1);
+                result = ConstructProxy(proxy, new gen.IlAsm(typeBuilder, null, astInfoCallback, mathcad_region_format), 1);
             }
             else
             {

@@ -32,13 +32,13 @@ partial class Module1 {
     /// Reports a load failure using the message text and the exception that caused it; the
     /// exception may be null.
     /// </summary>
-    public static void ii(string p0,System.Exception p1)
+    public static void ThrowModuleLoadException(string p0,System.Exception p1)
     {
         throw new System.Exception(p0, p1);
     }
 
 
-    public static void ii(string p0)
+    public static void ThrowModuleLoadException(string p0)
     {
         throw new System.Exception(p0);
     }
@@ -53,7 +53,7 @@ partial class Module1 {
     /// <summary>
     /// Takes the original load exception and the one raised during cleanup, which may be null.
     /// </summary>
-    public static void ik(System.Exception p0,System.Exception p1)
+    public static void ThrowNestedModuleLoadException(System.Exception p0,System.Exception p1)
     {
         throw new System.Exception(p0?.Message, p1 ?? p0);
     }
@@ -62,7 +62,7 @@ partial class Module1 {
     /// <summary>
     /// Registers the handler for the unload events; InitializeUnloadEvents passes DomainUnload.
     /// </summary>
-    public static void io(System.EventHandler p0)
+    public static void RegisterUnloadHandler(System.EventHandler p0)
     {
         System.AppDomain.CurrentDomain.DomainUnload += p0;
         System.AppDomain.CurrentDomain.ProcessExit += p0;
@@ -156,10 +156,10 @@ partial class Module1 {
     public static extern unsafe uint iz(sbyte* p0);
 
 
-    [System.Runtime.InteropServices.DllImport("native",EntryPoint="ja",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="TagId",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* ja(Hex.Tag* p0);
+    public static extern unsafe void* TagId(Hex.Tag* p0);
 
 
     [System.Runtime.InteropServices.DllImport("native",EntryPoint="ir",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
@@ -180,13 +180,13 @@ partial class Module1 {
 
 
     /// <summary>
-    /// Called after ic or jh when an Asm or proxy is torn down, taking the inner pointer at offset
-    /// 16 or 8.
+    /// Called after FreeAsmHandle or DestroyComponent when an Asm or proxy is torn down, taking the
+    /// inner pointer at offset 16 or 8.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("native",EntryPoint="jc",CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="DestroyAttachment",CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged|System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void jc(Attachment* p0);
+    public static extern unsafe void DestroyAttachment(Attachment* p0);
 
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged|System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
@@ -230,10 +230,10 @@ partial class Module1 {
     /// <summary>
     /// Destroys the native component; DestroyAsm and DestroyAsmAttachment both use it.
     /// </summary>
-    [System.Runtime.InteropServices.DllImport("native",EntryPoint="jh",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
+    [System.Runtime.InteropServices.DllImport("native",EntryPoint="DestroyComponent",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [System.Security.SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void jh(Hex.Component* p0);
+    public static extern unsafe void DestroyComponent(Hex.Component* p0);
 
 
     [System.Runtime.InteropServices.DllImport("native",EntryPoint="ji",SetLastError=true,CallingConvention=System.Runtime.InteropServices.CallingConvention.ThisCall)]

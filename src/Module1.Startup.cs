@@ -5,11 +5,11 @@ namespace System.Runtime.CompilerServices {
 }
 
 partial class Module1 {
-    internal static bool bx, ca, cf;
-    internal static int cb;
+    internal static bool managedInitialized, nativeInitialized, nativeStartupFinished;
+    internal static int loadCount;
     // Exit lists are void* (words of delegate*<void>): Mono 6.8 aborts on any field or local typed delegate*<void>*.
-    internal static unsafe void* co, cn;
-    internal static uint cm;
+    internal static unsafe void* __onexitbegin_m, __onexitend_m;
+    internal static uint __exit_list_size_m;
     internal static __enative_startup_state __native_startup_state;
     internal static uint __native_dllmain_reason = uint.MaxValue, __native_vcclrit_reason = uint.MaxValue;
 
@@ -36,7 +36,7 @@ partial class Module1 {
         System.Runtime.CompilerServices.RuntimeHelpers.RunModuleConstructor(GetThisModuleHandle());
     }
 
-    internal static unsafe void fo(g.LanguageSupport* languageSupport)
+    internal static unsafe void InitializeModule(g.LanguageSupport* languageSupport)
     {
         isDefaultDomain = System.AppDomain.CurrentDomain.IsDefaultAppDomain();
         vtablesState = g.Progress.State.Started;
@@ -46,7 +46,7 @@ partial class Module1 {
         nativeState = g.Progress.State.Started;
         if (!EnsureInitialized())
         {
-            ii(GetMessage((HandleSlot*)languageSupport));
+            ThrowModuleLoadException(GetMessage((HandleSlot*)languageSupport));
         }
         nativeState = g.Progress.State.Finished;
         SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load during process initialization.\n");
@@ -62,7 +62,7 @@ partial class Module1 {
         InitializeUnloadEvents(languageSupport);
     }
 
-    internal static void ez()
+    internal static void InitializeDefaultDomainHandle()
     {
         // The default domain keeps a handle to itself in its root slot.
         if (isDefaultDomain && defaultDomainHandle.m_handle == 0)
@@ -71,41 +71,36 @@ partial class Module1 {
         }
     }
 
-    internal static bool ew()
-    {
-        return CanRunManagedInitialization();
-    }
-
-    internal static bool ex()
+    internal static bool IsNativeUninitialized()
     {
         return __native_startup_state == __enative_startup_state.__uninitialized;
     }
 
-    internal static void gc()
+    internal static void RunInitialization()
     {
         if (NeedsInitialization())
         {
-            bx |= ew();
-            if (ex())
+            managedInitialized |= CanRunManagedInitialization();
+            if (IsNativeUninitialized())
             {
                 __native_startup_state = __enative_startup_state.__initialized;
-                ca = cf = true;
+                nativeInitialized = nativeStartupFinished = true;
             }
         }
     }
 
-    internal static bool gd()
+    internal static bool IsInitialized()
     {
-        return bx || ca;
+        return managedInitialized || nativeInitialized;
     }
 
-    internal static unsafe void fr()
+    internal static unsafe void RunProcessExit()
     {
         ProcessExitCallback(null);
     }
 
     /// <summary>Registered at exit: puts the module's per-domain state back to unloaded.</summary>
-    internal static void gf()
+    internal static void ResetDomainState()
     {
         ResetModuleLoaded();
         ResetExitCallbackRan();
@@ -141,7 +136,7 @@ partial class Module1 {
 
     internal static unsafe void _exit_callback()
     {
-        RunExitList(ref co, ref cn, ref cm);
+        RunExitList(ref __onexitbegin_m, ref __onexitend_m, ref __exit_list_size_m);
     }
 
     // Runs a list once, last registered first, then frees it; the list is detached first so a second run finds none.
@@ -170,21 +165,21 @@ partial class Module1 {
     /// <summary>
     /// The current proxy, whose assembler serves callables that have none of their own.
     /// </summary>
-    internal static int eo;
+    internal static int currentProxy;
 
-    internal static unsafe gen.AsmProxy* gu(gen.AsmProxy* proxy, gen.IlAsm asm, int count)
+    internal static unsafe gen.AsmProxy* ConstructProxy(gen.AsmProxy* proxy, gen.IlAsm asm, int count)
     {
         // Makes the proxy current: the GC handle of its IlAsm at 8, the previous current proxy at
         // 12 (Finish restores it).
         int* words = (int*)proxy;
         words[0] = count;
         words[2] = (int)(System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(asm);
-        words[3] = eo;
-        eo = (int)proxy;
+        words[3] = currentProxy;
+        currentProxy = (int)proxy;
         return proxy;
     }
 
-    internal static unsafe void ic(gen.AsmProxy* inner)
+    internal static unsafe void FreeAsmHandle(gen.AsmProxy* inner)
     {
         // Releases the GC handle of the IlAsm, held 8 bytes before the proxy's inner part.
         int* handle = (int*)inner - 2;

@@ -32,7 +32,7 @@ struct _EXCEPTION_POINTERS {
     public int m_context;
 }
 
-/// <summary>The attachment part of an Asm or proxy; torn down by the native jc.</summary>
+/// <summary>The attachment part of an Asm or proxy; torn down by the native DestroyAttachment.</summary>
 struct Attachment {
     public int m_owner;
 }
@@ -45,7 +45,7 @@ namespace std {
 }
 
 namespace Hex {
-    /// <summary>A source tag of the caller's program; Module1.ja gives its id.</summary>
+    /// <summary>A source tag of the caller's program; Module1.TagId gives its id.</summary>
     struct Tag { public int m_id; }
     struct Error { public int m_ptr; }
     struct Component { public int m_ptr; }

@@ -12,15 +12,15 @@ public unsafe class AsmTests {
 
     [Fact]
     public void CreateAsmInBothModesAndDestroyEachWay() {
-        int before = Module1.eo;
+        int before = Module1.currentProxy;
         Asm* light = Module1.CreateAsm(Module1.@new(4), Nodes.Info, true, false);
         Assert.IsType<IlAsm>(GCHandle.FromIntPtr((IntPtr)((int*)light)[2]).Target);
         Assert.Equal(before, ((int*)light)[3]);
-        Assert.Equal((int)light, Module1.eo);
+        Assert.Equal((int)light, Module1.currentProxy);
         Module1.Push((AsmProxy*)light, 1.0, 0.0);
         Module1.Return((AsmProxy*)light);
         Module1.Finish((AsmProxy*)light);
-        Assert.Equal(before, Module1.eo);
+        Assert.Equal(before, Module1.currentProxy);
         Module1.DestroyAsmProxy((AsmProxy*)light);
         Assert.Equal((IntPtr)light, (IntPtr)Module1.@new(24));
         Module1.delete(light);

@@ -46,7 +46,7 @@ public unsafe class ModuleTests
         Module1.DomainUnload(null, null);
         Assert.Equal(0, Module1.moduleLoaded);
         Assert.Equal(-1, Module1._atexit_m_appdomain(&A));
-        Assert.Equal(0, Module1.cb);
+        Assert.Equal(0, Module1.loadCount);
 
         // Initialization that cannot run: no native startup (it is under way) and a DllMain reason recorded.
         Module1.__native_dllmain_reason = 1;
@@ -61,9 +61,9 @@ public unsafe class ModuleTests
             var e = Assert.Throws<Exception>(() => Module1.Start());
             Assert.Equal(NativeStage, e.Message);
             Assert.Equal(NativeStage, e.InnerException.Message);
-            Assert.Equal(0, Module1.cb);
+            Assert.Equal(0, Module1.loadCount);
 
-            // A cleanup that fails too (an exit function throws): ik reports the load failure with it.
+            // A cleanup that fails too (an exit function throws): ThrowNestedModuleLoadException reports the load failure with it.
             Module1.__onexitbegin_app_domain = Module1.__onexitend_app_domain = System.Runtime.InteropServices.Marshal.AllocHGlobal(8 * sizeof(void*)).ToPointer();
             Module1.__exit_list_size_app_domain = 8;
             Module1._atexit_m_appdomain(&A);
@@ -78,12 +78,12 @@ public unsafe class ModuleTests
         {
             Module1.__native_dllmain_reason = uint.MaxValue;
             Module1.__native_startup_state = __enative_startup_state.__uninitialized;
-            Module1.cb = 0;
+            Module1.loadCount = 0;
             Module1.Start();
         }
         Assert.Equal(1, Module1.moduleLoaded);
-        Assert.Equal(1, Module1.cb);
-        Assert.True(Module1.gd());
+        Assert.Equal(1, Module1.loadCount);
+        Assert.True(Module1.IsInitialized());
 
         // A second domain starts the module too; its unload runs the exit function registered there once
         // and leaves this domain's state alone.
@@ -93,6 +93,6 @@ public unsafe class ModuleTests
         Assert.Equal("c", Environment.GetEnvironmentVariable("ModuleTests"));
         Assert.Equal(1, Module1.moduleLoaded);
         Assert.Equal(0, Module1.exitCallbackRan);
-        Assert.Equal(1, Module1.cb);
+        Assert.Equal(1, Module1.loadCount);
     }
 }

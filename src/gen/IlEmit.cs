@@ -364,8 +364,8 @@ public void emit_end_exception_block()
 /// the call and reset to 0 afterwards. m_einfo_local must be set whenever tracing is enabled.
 /// </summary>
 public unsafe void emit_call(Hex.Tag *einfo, OpCode op, MethodInfo mi)
-        {   if (m_tracing && einfo != null && Module1.ja(einfo) != null) {
-            emit_word((int)Module1.ja(einfo));
+        {   if (m_tracing && einfo != null && Module1.TagId(einfo) != null) {
+            emit_word((int)Module1.TagId(einfo));
             m_einfo_local.StVal(this);
             if (m_reachable) m_il.Emit(op, mi);
             OpCode i = OpCodes.Ldc_I4_0;

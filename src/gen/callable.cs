@@ -49,7 +49,7 @@ internal abstract class Callable: MetaObj {
 
     // Can be called on a user Cadr closure or a module closure;
     public unsafe IlAsm IlAssembler()
-    { return ((m_ilasm == null)?((IlAsm)((GCHandle)new System.IntPtr(*(int *)((byte *)Module1.eo + 8))).Target):m_ilasm); }
+    { return ((m_ilasm == null)?((IlAsm)((GCHandle)new System.IntPtr(*(int *)((byte *)Module1.currentProxy + 8))).Target):m_ilasm); }
 
     public MetaObj Function() { return m_function; }
     // The callable may be instance bound.
@@ -99,7 +99,7 @@ internal abstract class Callable: MetaObj {
     /// Same fallback as IlAssembler: without its own assembler, the module closure of the
     /// module-wide assembler is used.
     /// </summary>
-    public virtual unsafe Closure Clo() { return ((m_ilasm == null)?((IlAsm)((GCHandle)new System.IntPtr(*(int *)((byte *)Module1.eo + 8))).Target):m_ilasm).ModuleClosure() ; }
+    public virtual unsafe Closure Clo() { return ((m_ilasm == null)?((IlAsm)((GCHandle)new System.IntPtr(*(int *)((byte *)Module1.currentProxy + 8))).Target):m_ilasm).ModuleClosure() ; }
 
     // For uniformity, where there are uses of mscorlib typeof(void)
     public virtual System.Type ClosureType() { return typeof(void); }

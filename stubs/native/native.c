@@ -47,7 +47,7 @@ void delete(void *p) {
     if (p) ((hdr *)p - 1)->used = 0;
 }
 
-void jh(void *component) {
+void DestroyComponent(void *component) {
     static void (*gchandle_free)(uint32_t);
     hdr *h = block_of(component);
     if (!h || !h->used) return;
@@ -60,11 +60,11 @@ void jh(void *component) {
     h->used = 0;
 }
 
-void jc(void *attachment) {
+void DestroyAttachment(void *attachment) {
     hdr *h = block_of(attachment);
     if (h) h->used = 0;
 }
 
-void *ja(int *tag) { return (void *)(intptr_t)(tag ? tag[0] : 0); }
+void *TagId(int *tag) { return (void *)(intptr_t)(tag ? tag[0] : 0); }
 
 void _cexit(void) { fflush(NULL); }
