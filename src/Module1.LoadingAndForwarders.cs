@@ -491,28 +491,28 @@ partial class Module1 {
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
-        ((gen.IlAsm)handle.Target).jo(x);
+        ((gen.IlAsm)handle.Target).Push(x);
     }
 
     internal static unsafe void Push(gen.AsmProxy* proxy, uint x)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
-        ((gen.IlAsm)handle.Target).jo((int)x);
+        ((gen.IlAsm)handle.Target).Push((int)x);
     }
 
     internal static unsafe void PushInteger(gen.AsmProxy* proxy, int x)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
-        ((gen.IlAsm)handle.Target).jo(x);
+        ((gen.IlAsm)handle.Target).Push(x);
     }
 
     internal static unsafe void PushUnsigned(gen.AsmProxy* proxy, uint x)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
-        ((gen.IlAsm)handle.Target).jo((int)x);
+        ((gen.IlAsm)handle.Target).Push((int)x);
     }
 
     internal static unsafe void Push(gen.AsmProxy* proxy, double x)

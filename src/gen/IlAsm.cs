@@ -294,7 +294,7 @@ unsafe class IlAsm {
 
 	public void Throw(sbyte* x) { m_emit.emit_raise(new string(x)); }
 
-	public void jo(int x) { m_emit.emit_word(x); }
+	public void Push(int x) { m_emit.emit_word(x); }
 
 	public void Push(double x) { m_emit.emit_double(x); }
 

@@ -75,19 +75,18 @@ internal abstract class IlEmit: gen.Callable {
 
     public bool HasInstance() { return m_clo.HasInstance(); }
 
-public virtual void EmitProlog(IlAsm bcasm, bool __unnamed001) {}
+public virtual void EmitProlog(IlAsm bcasm, bool function) {}
 
 public virtual void EmitEpilog(IlAsm bcasm) {}
 
-public virtual void EmitStackProbe(IlAsm bcasm, bool __unnamed001){}
+public virtual void EmitStackProbe(IlAsm bcasm, bool entering){}
 
 /// <summary>
 /// Emits at most one ret. Afterwards the code is unreachable until a label is marked.
 /// </summary>
 public virtual void EmitReturn()
     {
-     OpCode op = OpCodes.Ret;
-     if (m_reachable) m_il.Emit(op);
+     if (m_reachable) m_il.Emit(OpCodes.Ret);
      m_reachable = false;
 }
 
@@ -170,8 +169,7 @@ public void  Ldloc(int index)
 /// emit.
 /// </summary>
 public void Ldloc(LocalBuilder lb)  /* nogen */
-    {OpCode j = OpCodes.Ldloc;
-      if (m_reachable) m_il.Emit(j, lb);
+    { if (m_reachable) m_il.Emit(OpCodes.Ldloc, lb);
 }
 
 public void  Stloc(int index)
@@ -184,8 +182,7 @@ public void  Stloc(int index)
 }
 
 public void  Stloc(LocalBuilder lb) /* nogen */
-    {   OpCode j = OpCodes.Stloc;
-        if (m_reachable) m_il.Emit(j, lb);
+    {   if (m_reachable) m_il.Emit(OpCodes.Stloc, lb);
 }
 
 public void  Ldloca(int index)
@@ -194,46 +191,34 @@ public void  Ldloca(int index)
 }
 
 public void  Ldsfld(FieldInfo fi)
-{    OpCode j = OpCodes.Ldsfld;
-     if (m_reachable) m_il.Emit(j, fi);
+{    if (m_reachable) m_il.Emit(OpCodes.Ldsfld, fi);
 }
 
 public void  Stsfld(FieldInfo fi)
-{    OpCode j = OpCodes.Stsfld;
-     if (m_reachable) m_il.Emit(j, fi);
+{    if (m_reachable) m_il.Emit(OpCodes.Stsfld, fi);
 }
 
 public void  Ldfld(FieldInfo fi) {
-    OpCode j = OpCodes.Ldfld;
-                   if (m_reachable) m_il.Emit(j, fi);}
+    if (m_reachable) m_il.Emit(OpCodes.Ldfld, fi);}
 
 public void  Stfld(FieldInfo fi) {
-    OpCode j = OpCodes.Stfld;
-                   if (m_reachable) m_il.Emit(j, fi);}
+    if (m_reachable) m_il.Emit(OpCodes.Stfld, fi);}
 
 public void  emit_double(double val) /* nogen */
-    {OpCode a = OpCodes.Ldc_R8;
-      if (m_reachable) m_il.Emit(a, val);
+    { if (m_reachable) m_il.Emit(OpCodes.Ldc_R8, val);
 }
 
 
 public void  emit_complex(double re, double im)
-{    OpCode j = OpCodes.Ldc_R8;
-     if (m_reachable) m_il.Emit(j, re);
-     OpCode k = OpCodes.Ldc_R8;
-     if (m_reachable) m_il.Emit(k, im);
+{    if (m_reachable) m_il.Emit(OpCodes.Ldc_R8, re);
+     if (m_reachable) m_il.Emit(OpCodes.Ldc_R8, im);
      // Pushes real then imaginary part, and the constructor takes them in that order.
-     ConstructorInfo i = IlAsm.NumValCtor(); /* Create a number in an MPL object */
-     OpCode g = OpCodes.Newobj;
-     if (m_reachable) m_il.Emit(g, i);
+     if (m_reachable) m_il.Emit(OpCodes.Newobj, IlAsm.NumValCtor()); /* Create a number in an MPL object */
 }
 
 public void  emit_Double(double re)
-{    OpCode j = OpCodes.Ldc_R8;
-     if (m_reachable) m_il.Emit(j, re);
-     System.Type ty = IlAsm.DblType();
-     OpCode k = OpCodes.Box;
-     if (m_reachable) m_il.Emit(k, ty);
+{    if (m_reachable) m_il.Emit(OpCodes.Ldc_R8, re);
+     if (m_reachable) m_il.Emit(OpCodes.Box, IlAsm.DblType());
 }
 
 /// <summary>
@@ -241,53 +226,40 @@ public void  emit_Double(double re)
 /// </summary>
 public void  emit_Int(int i)
 {    emit_word(i);
-     System.Type ty = IlAsm.IntType();
-     OpCode j = OpCodes.Box;
-     if (m_reachable) m_il.Emit(j, ty);
+     if (m_reachable) m_il.Emit(OpCodes.Box, IlAsm.IntType());
 }
 
 public void  emit_word(int val)
 {    if (val == 0)
-        {OpCode x = OpCodes.Ldc_I4_0;
-      if (m_reachable) m_il.Emit(x); }
+        { if (m_reachable) m_il.Emit(OpCodes.Ldc_I4_0); }
      else if (val == 1)
-         {OpCode y = OpCodes.Ldc_I4_1;
-      if (m_reachable) m_il.Emit(y); }
+         { if (m_reachable) m_il.Emit(OpCodes.Ldc_I4_1); }
      else if (val == 2)
-         {OpCode z = OpCodes.Ldc_I4_2;
-       if (m_reachable) m_il.Emit(z); }
+         { if (m_reachable) m_il.Emit(OpCodes.Ldc_I4_2); }
      else if (val == 3)
-        {OpCode h = OpCodes.Ldc_I4_3;
-        if (m_reachable) m_il.Emit(h); }
+        { if (m_reachable) m_il.Emit(OpCodes.Ldc_I4_3); }
      else if (val == 4)
-        {OpCode f = OpCodes.Ldc_I4_4;
-        if (m_reachable) m_il.Emit(f); }
+        { if (m_reachable) m_il.Emit(OpCodes.Ldc_I4_4); }
      else if (val == 5)
-        {OpCode e = OpCodes.Ldc_I4_5;
-        if (m_reachable) m_il.Emit(e); }
+        { if (m_reachable) m_il.Emit(OpCodes.Ldc_I4_5); }
      else if (val == 6)
-        {OpCode u = OpCodes.Ldc_I4_6;
-        if (m_reachable) m_il.Emit(u); }
+        { if (m_reachable) m_il.Emit(OpCodes.Ldc_I4_6); }
      else if (val == 7)
-        {OpCode t = OpCodes.Ldc_I4_7;
-        if (m_reachable) m_il.Emit(t); }
+        { if (m_reachable) m_il.Emit(OpCodes.Ldc_I4_7); }
      else if (val == 8)
-        {OpCode s = OpCodes.Ldc_I4_8;
-         if (m_reachable) m_il.Emit(s); }
+        { if (m_reachable) m_il.Emit(OpCodes.Ldc_I4_8); }
      else  if (((uint)(val + 127)) <= 253)
         emit_instr(OpCodes.Ldc_I4_S, ((byte)val));
-     else  emit_instr(OpCodes.Ldc_I4, ((int)val));
+     else  emit_instr(OpCodes.Ldc_I4, val);
 }
 
 public void  emit_string(string a)  /* nogen */
       {
-          OpCode j = OpCodes.Ldstr;
-          if (m_reachable) m_il.Emit(j, a);
+          if (m_reachable) m_il.Emit(OpCodes.Ldstr, a);
 }
 
 public void  emit_return()
-{    OpCode j = OpCodes.Ret;
-     if (m_reachable) m_il.Emit(j);
+{    if (m_reachable) m_il.Emit(OpCodes.Ret);
      m_reachable = false;
 }
 
@@ -298,16 +270,14 @@ public void  emit_return()
 /// </summary>
 public bool emit_leave(Label lab)
 {    bool r = m_reachable;
-     OpCode j = OpCodes.Leave;
-     if (m_reachable) m_il.Emit(j, lab);
+     if (m_reachable) m_il.Emit(OpCodes.Leave, lab);
      m_reachable = false;
      return r;
 }
 
 public bool emit_branch(Label lab)
 {    bool r = m_reachable;
-     OpCode j = OpCodes.Br;
-     if (m_reachable) m_il.Emit(j, lab);
+     if (m_reachable) m_il.Emit(OpCodes.Br, lab);
      m_reachable = false;
      return r;
 }
@@ -317,23 +287,16 @@ public bool emit_branch(Label lab)
 /// until a label or handler block begins.
 /// </summary>
 public void  emit_raise(string a)
-{    OpCode j = OpCodes.Ldstr;
-     if (m_reachable) m_il.Emit(j, a);
-     ConstructorInfo ci = Rts.ExceptionCtor();
-     OpCode k= OpCodes.Newobj;
-     if (m_reachable) m_il.Emit(k, ci);
-     OpCode i = OpCodes.Throw;
-     if (m_reachable) m_il.Emit(i);
+{    if (m_reachable) m_il.Emit(OpCodes.Ldstr, a);
+     if (m_reachable) m_il.Emit(OpCodes.Newobj, Rts.ExceptionCtor());
+     if (m_reachable) m_il.Emit(OpCodes.Throw);
      m_reachable = false;
 }
 
 public void emit_rethrow()
 {
-     ConstructorInfo ci = Rts.RethrowCtor();
-     OpCode j = OpCodes.Newobj;
-     if (m_reachable) m_il.Emit(j, ci);
-     OpCode i = OpCodes.Throw;
-     if (m_reachable) m_il.Emit(i);
+     if (m_reachable) m_il.Emit(OpCodes.Newobj, Rts.RethrowCtor());
+     if (m_reachable) m_il.Emit(OpCodes.Throw);
      m_reachable = false;
 }
 
@@ -368,8 +331,7 @@ public unsafe void emit_call(Hex.Tag *einfo, OpCode op, MethodInfo mi)
             emit_word((int)Module1.TagId(einfo));
             m_einfo_local.StVal(this);
             if (m_reachable) m_il.Emit(op, mi);
-            OpCode i = OpCodes.Ldc_I4_0;
-            if (m_reachable) m_il.Emit(i);
+            if (m_reachable) m_il.Emit(OpCodes.Ldc_I4_0);
             m_einfo_local.StVal(this);
        }
             else if (m_reachable) m_il.Emit(op, mi);
@@ -381,8 +343,7 @@ public unsafe void emit_call(Hex.Tag *einfo, OpCode op, MethodInfo mi)
 /// </summary>
 public void  emit_tailcall()
      { if (!m_protected) {
-         OpCode j = OpCodes.Tailcall;
-         if (m_reachable) m_il.Emit(j);
+         if (m_reachable) m_il.Emit(OpCodes.Tailcall);
          }
       }
 

@@ -45,7 +45,7 @@ public virtual gen.MethodFunction NewMethodFunction(string a,
        {gen.IlAsm.Raise("not implemented"); return null;}
 
 public virtual unsafe gen.MethodFunction NewMethodFunction(void* f,
-                                            gen.Closure __unnamed001)
+                                            gen.Closure c)
       { gen.IlAsm.Raise("not implemented"); return null;}
 
 public IlAsm IlAssembler() { return m_ilasm; }
