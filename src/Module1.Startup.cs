@@ -171,10 +171,9 @@ partial class Module1 {
     {
         // Makes the proxy current: the GC handle of its IlAsm at 8, the previous current proxy at
         // 12 (Finish restores it).
-        int* words = (int*)proxy;
-        words[0] = count;
-        words[2] = (int)(System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(asm);
-        words[3] = currentProxy;
+        proxy->m_count = count;
+        proxy->m_handle = (int)(System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(asm);
+        proxy->m_previous = currentProxy;
         currentProxy = (int)proxy;
         return proxy;
     }

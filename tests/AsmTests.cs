@@ -6,7 +6,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>Jobs 1 to 3: the assembler's life, module code and literals.</summary>
+/// <summary>The assembler's life, module code and literals.</summary>
 public unsafe class AsmTests {
     static readonly Term intT = Nodes.Type("System.Int32"), numT = Nodes.Type("Mpl.Run.NumVal");
 

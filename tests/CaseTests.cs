@@ -4,7 +4,7 @@ using gen;
 using Mpl.Run;
 using Xunit;
 
-/// <summary>Job 7: data constructors and pattern matching.</summary>
+/// <summary>Data constructors and pattern matching.</summary>
 public unsafe class CaseTests {
     static readonly Term intT = Nodes.Type("System.Int32"), strT = Nodes.Type("System.String"), numT = Nodes.Type("Mpl.Run.NumVal");
     // Types named by their representation: the kind of a Nodes.Data term would be its constructor count.

@@ -3,7 +3,7 @@ using gen;
 using Xunit;
 using static Module1;
 
-/// <summary>Jobs 9 and 10: foreign names and dynamic definitions.</summary>
+/// <summary>Foreign names and dynamic definitions.</summary>
 public unsafe class ForeignTests {
     static readonly Term intT = Nodes.Type("System.Int32"), dblT = Nodes.Type("System.Double"), strT = Nodes.Type("System.String"),
         chT = Nodes.Type("System.Char");

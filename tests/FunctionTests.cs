@@ -4,7 +4,7 @@ using gen;
 using Mpl.Run;
 using Xunit;
 
-/// <summary>Jobs 4 to 6: let, application, functions and closures.</summary>
+/// <summary>Let, application, functions and closures.</summary>
 public unsafe class FunctionTests {
     static readonly Term I = Nodes.Type("System.Int32"), S = Nodes.Type("System.String"), B = Nodes.Type("System.Boolean"), D = Nodes.Type("System.Double");
     static readonly Term N = Nodes.Type("Mpl.Run.NumVal"), II = Nodes.Fn(I, I), III = Nodes.Fn(I, I, I), IIB = Nodes.Fn(I, I, B);

@@ -1,7 +1,7 @@
 using System;
 using Xunit;
 
-// Job 12: the module's start (LoadModule), DomainUnload and the exit lists. The module loads once per process,
+// The module's start (LoadModule), DomainUnload and the exit lists. The module loads once per process,
 // so each test leaves it loaded again (Module1.Start) for the others.
 public unsafe class ModuleTests
 {

@@ -5,7 +5,7 @@ using Xunit;
 
 unsafe delegate void Code(AsmProxy* p, void* f);
 
-/// <summary>Job 11: the region format: stack depth, tracing, the failing call's tag, exported values.</summary>
+/// <summary>The region format: stack depth, tracing, the failing call's tag, exported values.</summary>
 public unsafe class RegionTests {
 	static readonly Term S = Nodes.Type("System.String"), I = Nodes.Type("System.Int32");
 	static readonly void*** Bool = Nodes.DataType((IntPtr)Nodes.Con(0), (IntPtr)Nodes.Con(1));

@@ -3,7 +3,7 @@ using gen;
 using Mpl.Run;
 using Xunit;
 
-/// <summary>Job 8: exception blocks, Throw and the value, returns and fall-through of a block.</summary>
+/// <summary>Exception blocks, Throw and the value, returns and fall-through of a block.</summary>
 public unsafe class TryTests {
 	static readonly Term S = Nodes.Type("System.String"), I = Nodes.Type("System.Int32"), E = Nodes.Type("System.Exception");
 	static readonly void*** Bool = Nodes.DataType((IntPtr)Nodes.Con(0), (IntPtr)Nodes.Con(1));

@@ -172,7 +172,7 @@ using Mpl.Run;
 	/// Flag bit 1 is set only when m_mathcad_region is true.
 	/// </summary>
 	public uint CompilationFlags() {
-	    return m_mathcad_region ? (uint) 1 : 0;
+	    return m_mathcad_region ? 1u : 0;
 	}
 
 	public bool MathcadRegion() {
@@ -325,8 +325,7 @@ using Mpl.Run;
 	    bcasm.Emitter().SetProtected(true);
 
 	    m_BlockValue = DefineLetVar(IlAsm.NewName("try"), m_type);
-	    Label label = bcasm.Emitter().emit_begin_exception_block();
-	    m_label_1 = label;
+	    m_label_1 = bcasm.Emitter().emit_begin_exception_block();
 	    m_label_2 = bcasm.Emitter().new_label();
 	}
 	

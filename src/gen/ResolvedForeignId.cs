@@ -57,7 +57,7 @@ namespace gen {
 		/// </summary>
 		private static System.Type ArrayTypeFromElementType(System.Type element)
 		{
-			if ((object)element == null)
+			if (element == null)
 				return null;
 			else
 				return System.Array.CreateInstance(element, 0).GetType();

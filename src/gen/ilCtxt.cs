@@ -278,8 +278,7 @@ unsafe class CtxtCase : Ctxt {
 		m_occurs = new bool [span];
 	}
 	public override void BegCtxt(IlAsm bcasm) { 
-		Label k = bcasm.Emitter().new_label();
-		m_k_label = k;
+		m_k_label = bcasm.Emitter().new_label();
 	}
 	/// <summary>
 	/// Without a default, a case is closed only when every tag has an alternative, and an opaque
@@ -576,8 +575,7 @@ unsafe partial class CtxtFix : Ctxt {
 	/// </summary>
 	public override void BegCtxt(IlAsm bcasm) {
 		if (m_continuation) {
-			Label lab = m_emit.new_label();
-			m_fix_body_label = lab;
+			m_fix_body_label = m_emit.new_label();
 			m_emit.emit_branch(m_fix_body_label);
 		}
 	}
@@ -625,7 +623,7 @@ unsafe partial class CtxtFix : Ctxt {
 	public override IlEmit BegFunction() {
 		// Functions are taken from m_fix_env in order, so they must be assembled in the order of
 		// the fix variables.
-		return ((object)m_fix_env[m_assembling_lambda] as IlEmit);
+		return (m_fix_env[m_assembling_lambda] as IlEmit);
 	}
 
 	public override bool EndFunction() { 
@@ -648,8 +646,7 @@ unsafe class CtxtLam : Ctxt {
 		m_func = func;
 		m_einfo = einfo;
 		m_func.EnableTracing(ShouldTrace());
-		MetaObj[] mv = func.CreateParameterEnv(args);
-		m_env = mv;
+		m_env = func.CreateParameterEnv(args);
 	}
 
 	public override MetaObj lookup(void* v) {
@@ -721,9 +718,7 @@ class ForeignMethod : ResolvedForeignId {
 		CacheId();
 	}
 	public override MetaObj CreateMetaObj(IlAsm bcasm) { 
-		MethodInfo mi = m_mi;
-		int conv = m_conv;
-		return new IlMethod(m_name, mi, conv); 
+		return new IlMethod(m_name, m_mi, m_conv); 
 	}
 }
 
@@ -755,9 +750,8 @@ unsafe class CtxtLet : Ctxt {
 	}
 	public override void BegCtxt(IlAsm bcasm) {
 		// The value on top of the stack becomes the let variable.
-		MetaObj m = DefineLetVar(m_var);
-		m_MetaObj = m;
-		m.StVal(bcasm.Emitter());
+		m_MetaObj = DefineLetVar(m_var);
+		m_MetaObj.StVal(bcasm.Emitter());
 
 	}
 	public override void EndCtxt(IlAsm bcasm) {
