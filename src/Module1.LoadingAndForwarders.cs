@@ -95,8 +95,8 @@ partial class Module1 {
 
     internal static unsafe void InitializeDefaultDomain(g.LanguageSupport* languageSupport)
     {
-        // Sets the failure message before calling ez, so a throw from ez is reported with this
-        // text.
+        // Sets the failure message before calling InitializeDefaultDomainHandle, so a throw from it
+        // is reported with this text.
         SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         InitializeDefaultDomainHandle();
     }
@@ -170,8 +170,8 @@ partial class Module1 {
         }
         catch (System.Exception exception)
         {
-            // Any failure during cleanup goes to ThrowNestedModuleLoadException along with the load exception that started it;
-            // a non-CLS throw passes null.
+            // Any failure during cleanup goes to ThrowNestedModuleLoadException along with the load
+            // exception that started it; a non-CLS throw passes null.
             ThrowNestedModuleLoadException(innerException, exception);
         }
         catch

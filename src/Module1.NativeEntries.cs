@@ -32,15 +32,15 @@ partial class Module1 {
     /// Reports a load failure using the message text and the exception that caused it; the
     /// exception may be null.
     /// </summary>
-    public static void ThrowModuleLoadException(string p0,System.Exception p1)
+    public static void ThrowModuleLoadException(string message,System.Exception innerException)
     {
-        throw new System.Exception(p0, p1);
+        throw new System.Exception(message, innerException);
     }
 
 
-    public static void ThrowModuleLoadException(string p0)
+    public static void ThrowModuleLoadException(string message)
     {
-        throw new System.Exception(p0);
+        throw new System.Exception(message);
     }
 
 
@@ -53,19 +53,19 @@ partial class Module1 {
     /// <summary>
     /// Takes the original load exception and the one raised during cleanup, which may be null.
     /// </summary>
-    public static void ThrowNestedModuleLoadException(System.Exception p0,System.Exception p1)
+    public static void ThrowNestedModuleLoadException(System.Exception loadException,System.Exception cleanupException)
     {
-        throw new System.Exception(p0?.Message, p1 ?? p0);
+        throw new System.Exception(loadException?.Message, cleanupException ?? loadException);
     }
 
 
     /// <summary>
     /// Registers the handler for the unload events; InitializeUnloadEvents passes DomainUnload.
     /// </summary>
-    public static void RegisterUnloadHandler(System.EventHandler p0)
+    public static void RegisterUnloadHandler(System.EventHandler handler)
     {
-        System.AppDomain.CurrentDomain.DomainUnload += p0;
-        System.AppDomain.CurrentDomain.ProcessExit += p0;
+        System.AppDomain.CurrentDomain.DomainUnload += handler;
+        System.AppDomain.CurrentDomain.ProcessExit += handler;
     }
 
 
