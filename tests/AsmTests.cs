@@ -6,21 +6,21 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>Jobs 1 to 3: the assembler's life, module code and literals.</summary>
+/// <summary>The assembler's life, module code and literals.</summary>
 public unsafe class AsmTests {
-    static readonly z intT = Nodes.Type("System.Int32"), numT = Nodes.Type("Mpl.Run.NumVal");
+    static readonly Term intT = Nodes.Type("System.Int32"), numT = Nodes.Type("Mpl.Run.NumVal");
 
     [Fact]
     public void CreateAsmInBothModesAndDestroyEachWay() {
-        int before = Module1.eo;
+        int before = Module1.currentProxy;
         Asm* light = Module1.CreateAsm(Module1.@new(4), Nodes.Info, true, false);
         Assert.IsType<IlAsm>(GCHandle.FromIntPtr((IntPtr)((int*)light)[2]).Target);
         Assert.Equal(before, ((int*)light)[3]);
-        Assert.Equal((int)light, Module1.eo);
+        Assert.Equal((int)light, Module1.currentProxy);
         Module1.Push((AsmProxy*)light, 1.0, 0.0);
         Module1.Return((AsmProxy*)light);
         Module1.Finish((AsmProxy*)light);
-        Assert.Equal(before, Module1.eo);
+        Assert.Equal(before, Module1.currentProxy);
         Module1.DestroyAsmProxy((AsmProxy*)light);
         Assert.Equal((IntPtr)light, (IntPtr)Module1.@new(24));
         Module1.delete(light);
@@ -57,7 +57,7 @@ public unsafe class AsmTests {
     [InlineData(false)]
     public void ModuleVariablesAndLiterals(bool lightweight) {
         // a void module variable (a void method's result) gets no element, as it gets no field in type mode
-        z voidT = Nodes.Type("System.Void");
+        Term voidT = Nodes.Type("System.Void");
         Assert.Equal("after", Nodes.Run(lightweight, p => {
             Module1.BeginApp(p, Nodes.Type("System.Threading.Thread.Sleep(System.Int32)"), Nodes.Fn(intT, voidT), 1, false, null);
             Module1.Push(p, 0);

@@ -16,7 +16,7 @@ unsafe class VoidConstructor : Constructor {
 	public override int Arity() { return 0; }
 	public override Type ReturnType() { return IlAsm.VoidType(); }
 	public override Type[] MplParameterTypes() { return new Type [0]; }
-	public override MetaObj[] Deconstruct(MetaObj loc, aa vs) { return new MetaObj[0]; }
+	public override MetaObj[] Deconstruct(MetaObj loc, Vector vs) { return new MetaObj[0]; }
 }
 
 /// <summary>
@@ -49,7 +49,7 @@ unsafe class BoxConstructor : Constructor {
 	/// single field, cast or unboxed to its type into a local that the bound variable names; with no
 	/// variables it is dropped.
 	/// </summary>
-	public override MetaObj[] Deconstruct(MetaObj loc, aa vs) { 
+	public override MetaObj[] Deconstruct(MetaObj loc, Vector vs) { 
 		IlEmit emit = (IlEmit)loc;
 		MetaObj[] v = new MetaObj [Module1.VectorSize(&vs)];
 		if (v.Length == 0) {
@@ -170,7 +170,7 @@ unsafe class IlOpCode : Callable {
 			m_code.BegArg(emit.GetIlGenerator(), i);
 	}
 
-	public override void EndArg(IlEmit emit, int i, z ty, int nargs) {
+	public override void EndArg(IlEmit emit, int i, Term ty, int nargs) {
 		if (m_code != null)
 			m_code.EndArg(emit.GetIlGenerator(), i);
 	}
@@ -189,7 +189,7 @@ unsafe class CtxtApp : Ctxt {
 	private bool m_tail;
 	private Tag* m_einfo;
 
-	public CtxtApp(Ctxt parent, MetaObj func, int nargs, z ty, bool tail_call, Tag* einfo) : base(parent) {
+	public CtxtApp(Ctxt parent, MetaObj func, int nargs, Term ty, bool tail_call, Tag* einfo) : base(parent) {
 		m_func = func;
 		m_nargs = nargs;
 		m_arg = 0;
@@ -231,7 +231,7 @@ unsafe class CtxtApp : Ctxt {
 	public override void BegArg(IlAsm bcasm) {
 		m_func.BegArg(bcasm.Emitter(), m_arg, m_nargs);
 	}
-	public override void EndArg(IlAsm bcasm, z ty) {
+	public override void EndArg(IlAsm bcasm, Term ty) {
 		m_func.EndArg(bcasm.Emitter(), m_arg, ty, m_nargs);
 		// Advancing after each argument keeps BegArg and EndArg on the same index.
 		m_arg++;
@@ -278,8 +278,7 @@ unsafe class CtxtCase : Ctxt {
 		m_occurs = new bool [span];
 	}
 	public override void BegCtxt(IlAsm bcasm) { 
-		Label k = bcasm.Emitter().new_label();
-		m_k_label = k;
+		m_k_label = bcasm.Emitter().new_label();
 	}
 	/// <summary>
 	/// Without a default, a case is closed only when every tag has an alternative, and an opaque
@@ -296,7 +295,7 @@ unsafe class CtxtCase : Ctxt {
 			bcasm.Emitter().emit_label_def(m_k_label);
 	}
 
-	public override void BegConstructorAlternative(IlAsm bcasm, void** c, aa vs) {
+	public override void BegConstructorAlternative(IlAsm bcasm, void** c, Vector vs) {
 		BegConstructorAlternative(bcasm, c);
 		m_env = bcasm.GetConRep(c).Deconstruct(bcasm.Emitter(), vs);
 	}
@@ -535,7 +534,7 @@ unsafe partial class CtxtFix : Ctxt {
 	private IlAsm m_asm;
 	private Closure m_clo;
 
-	public unsafe CtxtFix(Ctxt parent, IlAsm bcasm, bool is_continuation, aa* fix_vars, aa* free_vars) : base(parent) {
+	public unsafe CtxtFix(Ctxt parent, IlAsm bcasm, bool is_continuation, Vector* fix_vars, Vector* free_vars) : base(parent) {
 		m_captured = 0;
 		m_continuation = is_continuation;
 		m_assembling_body = false;
@@ -576,8 +575,7 @@ unsafe partial class CtxtFix : Ctxt {
 	/// </summary>
 	public override void BegCtxt(IlAsm bcasm) {
 		if (m_continuation) {
-			Label lab = m_emit.new_label();
-			m_fix_body_label = lab;
+			m_fix_body_label = m_emit.new_label();
 			m_emit.emit_branch(m_fix_body_label);
 		}
 	}
@@ -618,14 +616,14 @@ unsafe partial class CtxtFix : Ctxt {
 		}
 	}
 
-	public override void DeclareFunction(int i, aa args, Tag* einfo) {
+	public override void DeclareFunction(int i, Vector args, Tag* einfo) {
 		m_fix_env[i].DeclareFunction(args,einfo);
 	}
 
 	public override IlEmit BegFunction() {
 		// Functions are taken from m_fix_env in order, so they must be assembled in the order of
 		// the fix variables.
-		return ((object)m_fix_env[m_assembling_lambda] as IlEmit);
+		return (m_fix_env[m_assembling_lambda] as IlEmit);
 	}
 
 	public override bool EndFunction() { 
@@ -644,12 +642,11 @@ unsafe class CtxtLam : Ctxt {
 	private bool m_trace;
 	private MetaObj m_einfo_local;
 
-	public CtxtLam(Ctxt parent,IlEmit func, aa args, Tag* einfo) : base(parent) {
+	public CtxtLam(Ctxt parent,IlEmit func, Vector args, Tag* einfo) : base(parent) {
 		m_func = func;
 		m_einfo = einfo;
 		m_func.EnableTracing(ShouldTrace());
-		MetaObj[] mv = func.CreateParameterEnv(args);
-		m_env = mv;
+		m_env = func.CreateParameterEnv(args);
 	}
 
 	public override MetaObj lookup(void* v) {
@@ -721,9 +718,7 @@ class ForeignMethod : ResolvedForeignId {
 		CacheId();
 	}
 	public override MetaObj CreateMetaObj(IlAsm bcasm) { 
-		MethodInfo mi = m_mi;
-		int conv = m_conv;
-		return new IlMethod(m_name, mi, conv); 
+		return new IlMethod(m_name, m_mi, m_conv); 
 	}
 }
 
@@ -755,9 +750,8 @@ unsafe class CtxtLet : Ctxt {
 	}
 	public override void BegCtxt(IlAsm bcasm) {
 		// The value on top of the stack becomes the let variable.
-		MetaObj m = DefineLetVar(m_var);
-		m_MetaObj = m;
-		m.StVal(bcasm.Emitter());
+		m_MetaObj = DefineLetVar(m_var);
+		m_MetaObj.StVal(bcasm.Emitter());
 
 	}
 	public override void EndCtxt(IlAsm bcasm) {

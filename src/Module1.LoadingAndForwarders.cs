@@ -30,7 +30,7 @@ partial class Module1 {
     internal static uint __exit_list_size_app_domain;
 
     [System.Runtime.CompilerServices.FixedAddressValueType]
-    internal static g.q defaultDomainHandle;
+    internal static g.RootSlot defaultDomainHandle;
 
     internal static void ResetModuleLoaded()
     {
@@ -87,17 +87,18 @@ partial class Module1 {
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        // Reports true when ew() holds and bx is clear, or when ex() holds, ca is clear and the
-        // native startup state is still zero.
-        return (byte)((ew() && !bx) || (ex() && !ca && (int)__native_startup_state == 0) ? 1 : 0) != 0;
+        // Reports true when CanRunManagedInitialization() holds and managedInitialized is clear, or
+        // when IsNativeUninitialized() holds, nativeInitialized is clear and the native startup
+        // state is still uninitialized.
+        return (CanRunManagedInitialization() && !managedInitialized) || (IsNativeUninitialized() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
     }
 
     internal static unsafe void InitializeDefaultDomain(g.LanguageSupport* languageSupport)
     {
-        // Sets the failure message before calling ez, so a throw from ez is reported with this
-        // text.
-        SetMessage((j*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        ez();
+        // Sets the failure message before calling InitializeDefaultDomainHandle, so a throw from it
+        // is reported with this text.
+        SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        InitializeDefaultDomainHandle();
     }
 
     [System.Diagnostics.DebuggerStepThrough]
@@ -105,8 +106,8 @@ partial class Module1 {
     {
         // Sets the message first so that a failed unload-event registration is reported with its
         // own text.
-        SetMessage((j*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
-        io(new System.EventHandler(DomainUnload));
+        SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load during registration for the unload events.\n");
+        RegisterUnloadHandler(new System.EventHandler(DomainUnload));
     }
 
     internal static void RunAppExitCallback()
@@ -120,16 +121,16 @@ partial class Module1 {
         _exit_callback();
         // Clears the flags after the exit callbacks have run, so that a later load starts
         // initialization again.
-        bx = false;
-        if (cf)
+        managedInitialized = false;
+        if (nativeStartupFinished)
         {
-            // Runs the C runtime exit and puts startup back to uninitialized only when cf says
+            // Runs the C runtime exit and puts startup back to uninitialized only when nativeStartupFinished says
             // native startup had finished.
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            cf = false;
+            nativeStartupFinished = false;
         }
-        ca = false;
+        nativeInitialized = false;
         return 0;
     }
 
@@ -141,13 +142,13 @@ partial class Module1 {
         // nothing runs unless the module loaded.
         if (moduleLoaded != 0 && System.Threading.Interlocked.Exchange(ref exitCallbackRan, 1) == 0)
         {
-            // The decrement comes before the callbacks, so fr() runs only for the caller that
-            // drops cb to zero, and only after the callbacks.
-            bool flag = System.Threading.Interlocked.Decrement(ref cb) == 0;
+            // The decrement comes before the callbacks, so RunProcessExit() runs only for the caller that
+            // drops loadCount to zero, and only after the callbacks.
+            bool lastReference = System.Threading.Interlocked.Decrement(ref loadCount) == 0;
             _app_exit_callback();
-            if ((byte)(flag ? 1 : 0) != 0)
+            if (lastReference)
             {
-                fr();
+                RunProcessExit();
             }
         }
     }
@@ -159,23 +160,23 @@ partial class Module1 {
         try
         {
             // Undoes the increment LoadModule made, and only the caller that reaches zero runs
-            // fr().
-            bool decremented_reissue_ref = (byte)(System.Threading.Interlocked.Decrement(ref cb) == 0 ? 1 : 0) != 0;
+            // RunProcessExit().
+            bool lastReference = System.Threading.Interlocked.Decrement(ref loadCount) == 0;
             RunAppExitCallback();
-            if (decremented_reissue_ref)
+            if (lastReference)
             {
-                fr();
+                RunProcessExit();
             }
         }
         catch (System.Exception exception)
         {
-            // Any failure during cleanup goes to ik along with the load exception that started it;
-            // a non-CLS throw passes null.
-            ik(innerException, exception);
+            // Any failure during cleanup goes to ThrowNestedModuleLoadException along with the load
+            // exception that started it; a non-CLS throw passes null.
+            ThrowNestedModuleLoadException(innerException, exception);
         }
         catch
         {
-            ik(innerException, null);
+            ThrowNestedModuleLoadException(innerException, null);
         }
     }
 
@@ -183,44 +184,44 @@ partial class Module1 {
     [System.Runtime.ConstrainedExecution.ReliabilityContract(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     internal static unsafe void LoadModule(g.LanguageSupport* languageSupport)
     {
-        bool localFlag = false;
+        bool countRaised = false;
         System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            // This message is the default; steps inside fo may replace it before the catch reads
+            // This message is the default; steps inside InitializeModule may replace it before the catch reads
             // it back.
-            SetMessage((j*)languageSupport, "The C++ module failed to load.\n");
+            SetMessage((HandleSlot*)languageSupport, "The C++ module failed to load.\n");
             System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
             // The increment sits in a finally of a constrained region, so a thread abort cannot
-            // fall between the increment and setting localFlag.
+            // fall between the increment and setting countRaised.
             try
             {
             }
             finally
             {
-                System.Threading.Interlocked.Increment(ref cb);
-                localFlag = true;
+                System.Threading.Interlocked.Increment(ref loadCount);
+                countRaised = true;
             }
-            fo(languageSupport);
+            InitializeModule(languageSupport);
         }
         catch (System.Exception exception)
         {
             // Cleanup runs only when the count was raised, so a failure before that point does not
-            // decrement cb.
-            if (localFlag)
+            // decrement loadCount.
+            if (countRaised)
             {
                 Cleanup(languageSupport, exception);
             }
             // Reports whatever message was set last, which names the stage that failed.
-            ii(GetMessage((j*)languageSupport), exception);
+            ThrowModuleLoadException(GetMessage((HandleSlot*)languageSupport), exception);
         }
         catch
         {
-            if (localFlag)
+            if (countRaised)
             {
                 Cleanup(languageSupport, null);
             }
-            ii(GetMessage((j*)languageSupport), null);
+            ThrowModuleLoadException(GetMessage((HandleSlot*)languageSupport), null);
         }
     }
 
@@ -228,47 +229,46 @@ partial class Module1 {
     {
         // The language-support object starts with a handle slot; it reuses the message handle
         // helpers.
-        AllocateHandle((j*)languageSupport);
+        AllocateHandle((HandleSlot*)languageSupport);
         return languageSupport;
     }
 
     internal static unsafe void DestroyLanguageSupport(g.LanguageSupport* languageSupport)
     {
-        FreeHandle((j*)languageSupport);
+        FreeHandle((HandleSlot*)languageSupport);
     }
 
     internal static unsafe void RegisterAtExit()
     {
-        // Registers gf with the per-appdomain exit list.
-        _atexit_m_appdomain(&gf);
+        // Registers ResetDomainState with the per-appdomain exit list.
+        _atexit_m_appdomain(&ResetDomainState);
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool EnsureInitialized()
     {
-        // Initializes only when gd() is false, then checks again so the caller learns whether it
+        // Initializes only when IsInitialized() is false, then checks again so the caller learns whether it
         // worked.
-        if (!gd())
+        if (!IsInitialized())
         {
-            gc();
+            RunInitialization();
         }
-        return gd();
+        return IsInitialized();
     }
 
     [System.Diagnostics.DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool moduleInitialized = true;
         int result = 0;
-        if (EnsureInitialized() == moduleInitialized)
+        if (EnsureInitialized())
         {
             // Both exit lists start with 32 function-pointer entries; the begin and end pointers
             // start equal, meaning the list is empty.
             System.IntPtr mem = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(delegate*<void>));
-            co = (delegate*<void>*)mem.ToPointer();
-            cn = co;
-            cm = 32;
+            __onexitbegin_m = (delegate*<void>*)mem.ToPointer();
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size_m = 32;
             result = 1;
         }
         return result;
@@ -277,8 +277,7 @@ partial class Module1 {
     [System.Diagnostics.DebuggerStepThrough]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool moduleInitialized = true;
-        if (EnsureInitialized() == moduleInitialized)
+        if (EnsureInitialized())
         {
             System.IntPtr mem = System.Runtime.InteropServices.Marshal.AllocHGlobal(32 * sizeof(delegate*<void>));
             __onexitbegin_app_domain = (delegate*<void>*)mem.ToPointer();
@@ -291,7 +290,7 @@ partial class Module1 {
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe System.ValueType HandleFromRoot(g.q* root)
+    internal static unsafe System.ValueType HandleFromRoot(g.RootSlot* root)
     {
         // A zero token means no handle, and the result is null rather than a boxed handle.
         uint token = (uint)(*(int*)root);
@@ -320,7 +319,7 @@ partial class Module1 {
         return (delegate*<void*>)ptr.ToPointer();
     }
 
-    internal static unsafe uint VectorSize(aa* vector)
+    internal static unsafe uint VectorSize(Vector* vector)
     {
         int* fields = (int*)vector;
         // Takes the element count from the end and begin pointers, assuming 4-byte elements: begin
@@ -328,7 +327,7 @@ partial class Module1 {
         return (uint)((fields[1] - fields[0]) >> 2);
     }
 
-    internal static unsafe ar* InitRange(ar* range, uint sz, void** pb)
+    internal static unsafe Range* InitRange(Range* range, uint sz, void** pb)
     {
         int* fields = (int*)range;
         fields[0] = (int)pb;
@@ -344,11 +343,11 @@ partial class Module1 {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).Finish();
-        // After Finish, the int at offset 12 of the proxy is copied into eo.
-        eo = *(int*)((nint)proxy + 12);
+        // After Finish, the int at offset 12 of the proxy is copied into currentProxy.
+        currentProxy = *(int*)((nint)proxy + 12);
     }
 
-    internal static unsafe void BeginFix(gen.AsmProxy* proxy, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool is_continuation, aa functions, aa free)
+    internal static unsafe void BeginFix(gen.AsmProxy* proxy, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool is_continuation, Vector functions, Vector free)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -362,14 +361,14 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).end_fix();
     }
 
-    internal static unsafe void DefineFunction(gen.AsmProxy* proxy, int i, aa parameters, Hex.Tag* einfo)
+    internal static unsafe void DefineFunction(gen.AsmProxy* proxy, int i, Vector parameters, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).def_function(i, parameters, einfo);
     }
 
-    internal static unsafe void BeginFunction(gen.AsmProxy* proxy, aa parameters, Hex.Tag* einfo)
+    internal static unsafe void BeginFunction(gen.AsmProxy* proxy, Vector parameters, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -411,35 +410,35 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).end_let();
     }
 
-    internal static unsafe void BeginApp(gen.AsmProxy* proxy, z f, z ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
+    internal static unsafe void BeginApp(gen.AsmProxy* proxy, Term f, Term ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).beg_app(f, ty, n, tail_call, einfo);
     }
 
-    internal static unsafe void BeginApp(gen.AsmProxy* proxy, void* f, z ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
+    internal static unsafe void BeginApp(gen.AsmProxy* proxy, void* f, Term ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).beg_app(f, ty, n, tail_call, einfo);
     }
 
-    internal static unsafe void BeginApp(gen.AsmProxy* proxy, int op, z ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
+    internal static unsafe void BeginApp(gen.AsmProxy* proxy, int op, Term ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).beg_app(op, ty, n, tail_call, einfo);
     }
 
-    internal static unsafe void BeginApp(gen.AsmProxy* proxy, void** op, z ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
+    internal static unsafe void BeginApp(gen.AsmProxy* proxy, void** op, Term ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).beg_app(op, ty, n, tail_call, einfo);
     }
 
-    internal static unsafe void BeginApp(gen.AsmProxy* proxy, z ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
+    internal static unsafe void BeginApp(gen.AsmProxy* proxy, Term ty, int n, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool tail_call, Hex.Tag* einfo)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -453,14 +452,14 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).beg_args();
     }
 
-    internal static unsafe void BeginArg(gen.AsmProxy* proxy, z ty)
+    internal static unsafe void BeginArg(gen.AsmProxy* proxy, Term ty)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
         ((gen.IlAsm)handle.Target).beg_arg(ty);
     }
 
-    internal static unsafe void EndArg(gen.AsmProxy* proxy, z ty)
+    internal static unsafe void EndArg(gen.AsmProxy* proxy, Term ty)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -492,28 +491,28 @@ partial class Module1 {
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
-        ((gen.IlAsm)handle.Target).jo(x);
+        ((gen.IlAsm)handle.Target).Push(x);
     }
 
     internal static unsafe void Push(gen.AsmProxy* proxy, uint x)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
-        ((gen.IlAsm)handle.Target).jo((int)x);
+        ((gen.IlAsm)handle.Target).Push((int)x);
     }
 
     internal static unsafe void PushInteger(gen.AsmProxy* proxy, int x)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
-        ((gen.IlAsm)handle.Target).jo(x);
+        ((gen.IlAsm)handle.Target).Push(x);
     }
 
     internal static unsafe void PushUnsigned(gen.AsmProxy* proxy, uint x)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
-        ((gen.IlAsm)handle.Target).jo((int)x);
+        ((gen.IlAsm)handle.Target).Push((int)x);
     }
 
     internal static unsafe void Push(gen.AsmProxy* proxy, double x)
@@ -530,7 +529,7 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).Push(x);
     }
 
-    internal static unsafe void Push(gen.AsmProxy* proxy, z cs)
+    internal static unsafe void Push(gen.AsmProxy* proxy, Term cs)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -551,7 +550,7 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).Push(variable);
     }
 
-    internal static unsafe void Link(gen.AsmProxy* proxy, z QualName)
+    internal static unsafe void Link(gen.AsmProxy* proxy, Term QualName)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -587,7 +586,7 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).PopCtxt();
     }
 
-    internal static unsafe void BeginAlt(gen.AsmProxy* proxy, void** cp, aa vs)
+    internal static unsafe void BeginAlt(gen.AsmProxy* proxy, void** cp, Vector vs)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -630,7 +629,7 @@ partial class Module1 {
         ((gen.IlAsm)handle.Target).beg_default();
     }
 
-    internal static unsafe void BeginExceptionBlock(gen.AsmProxy* proxy, z ty)
+    internal static unsafe void BeginExceptionBlock(gen.AsmProxy* proxy, Term ty)
     {
         System.IntPtr value = new System.IntPtr(*(int*)((nint)proxy + 8));
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
@@ -654,23 +653,23 @@ partial class Module1 {
 
     internal static unsafe void DestroyAsm(gen.Asm* asm)
     {
-        jh((Hex.Component*)asm);
+        DestroyComponent((Hex.Component*)asm);
     }
 
     internal static unsafe void DestroyAsmProxy(gen.AsmProxy* proxy)
     {
-        // The proxy's inner part starts at byte offset 16; it is released by ic and then jc.
+        // The proxy's inner part starts at byte offset 16; it is released by FreeAsmHandle and then DestroyAttachment.
         gen.AsmProxy* inner = (gen.AsmProxy*)((nint)proxy + 16);
-        ic(inner);
-        jc((Attachment*)inner);
+        FreeAsmHandle(inner);
+        DestroyAttachment((Attachment*)inner);
     }
 
     internal static unsafe void DestroyAsmAttachment(gen.Asm* asm)
     {
         // The attachment part sits at byte offset 8 of the Asm.
         gen.Asm* inner = (gen.Asm*)((nint)asm + 8);
-        jh((Hex.Component*)inner);
-        jc((Attachment*)inner);
+        DestroyComponent((Hex.Component*)inner);
+        DestroyAttachment((Attachment*)inner);
     }
 
     internal static unsafe gen.Asm* CreateAsm(void* rootTypeBuilder, gen.AstInfo* astInfoCallback, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool lightweight_code_generation, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool mathcad_region_format)
@@ -688,7 +687,7 @@ partial class Module1 {
                 {
                     // A null allocation gives a null result with no IlAsm built, so callers have
                     // to check for null.
-                    lightweightResult = gu(lightweightProxy, new gen.IlAsm(null, rootTypeBuilder, astInfoCallback, mathcad_region_format), 1);
+                    lightweightResult = ConstructProxy(lightweightProxy, new gen.IlAsm(null, rootTypeBuilder, astInfoCallback, mathcad_region_format), 1);
                 }
                 else
                 {
@@ -698,7 +697,7 @@ partial class Module1 {
             }
             finally
             {
-                // If IlAsm or gu throws, the native block is freed here so it does not leak; on
+                // If IlAsm or ConstructProxy throws, the native block is freed here so it does not leak; on
                 // success the proxy owns it.
                 if (!lightweightConstructed)
                 {
@@ -719,7 +718,7 @@ partial class Module1 {
         {
             if (proxy != null)
             {
-                result = gu(proxy, new gen.IlAsm(typeBuilder, null, astInfoCallback, mathcad_region_format), 1);
+                result = ConstructProxy(proxy, new gen.IlAsm(typeBuilder, null, astInfoCallback, mathcad_region_format), 1);
             }
             else
             {
@@ -738,7 +737,7 @@ partial class Module1 {
     }
 
     [System.Diagnostics.DebuggerStepThrough]
-    internal static unsafe void FreeRootHandle(bb* root)
+    internal static unsafe void FreeRootHandle(RootSlot* root)
     {
         System.IntPtr value = new System.IntPtr(*(int*)root);
         System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)value;
